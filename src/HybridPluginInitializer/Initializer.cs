@@ -19,7 +19,7 @@ namespace HybridPluginInitializer
          try
                 {
                     // Reading fenmeto configuration information in Application Configuration File
-                    XElement fenmetoConfigElements = XElement.Load("Resources\\fenmeto.xml");
+                    XElement fenmetoConfigElements = XElement.Load("Resources/fenmeto.xml");
 
                     IEnumerable<XElement> elements = fenmetoConfigElements.Elements();
 

@@ -2,13 +2,10 @@ using System;
 using System.Linq;
 using AuthWinRT;
 using Windows.ApplicationModel.Store;
-using Windows.Foundation;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 
 namespace IBM.Fenmeto
 {

@@ -1,6 +1,6 @@
 using Microsoft.Phone.Shell;
 using Newtonsoft.Json.Linq;
-using SharpCompress.Compressor.Deflate;
+using SharpCompress.Compressors.Deflate;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -303,7 +303,7 @@ namespace IBM.Fenmeto
                 // decompressed. Any other encoding is read as plain text.
                 if (response.Headers[WLConsts.WL_CONTENT_ENCODING_HDR]!=null && response.Headers[WLConsts.WL_CONTENT_ENCODING_HDR].ToLower().Equals(WLConsts.WL_GZIP_HDR)) 
                 {
-                    Stream responseStreamDecode = new GZipStream (responseStream, SharpCompress.Compressor.CompressionMode.Decompress);
+                    Stream responseStreamDecode = new GZipStream (responseStream, SharpCompress.Compressors.CompressionMode.Decompress);
                     responseText = new StreamReader (responseStreamDecode).ReadToEnd();//no need to decode it
                 }else{
                     responseText = new StreamReader (responseStream).ReadToEnd();//no need to decode it

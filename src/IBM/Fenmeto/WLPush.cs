@@ -5,7 +5,6 @@ using System.Text;
 using Microsoft.Phone.Notification;
 using System.IO;
 using System.IO.IsolatedStorage;
-using System.Windows.Documents;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Phone.Controls;

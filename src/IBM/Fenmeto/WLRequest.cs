@@ -140,8 +140,8 @@ namespace IBM.Fenmeto
 		        if(clientId==null && WLConfig.getWLConfig().getEnvironment().Equals("windowsphone8") && !requestPath.Contains("authorization/v1/clients/instance"))
 		        {
 		            requestPath = config.getRootURL()+"/authorization/v1/clients/instance";
-		            Dictionary<string, object> cookies = WLAuthorizationManager.getInstance().getCSRValue();
-		            foreach(KeyValuePair<string,Object> cookie in cookies)
+		            Dictionary<string, object> csrParams = WLAuthorizationManager.getInstance().getCSRValue();
+		            foreach(KeyValuePair<string,Object> cookie in csrParams)
 		            {
 		                WLUtils.LOG(".....key "+cookie.Key +"...........Value "+cookie.Value.ToString());
 		                // addParameter throws on a duplicate key, so a second registration attempt
@@ -236,11 +236,9 @@ namespace IBM.Fenmeto
 
 			try
 			{
-				// The using block disposes the response at once, yet the response stream is read
-				// after it.
+				// The response is read inside the using block, which disposes it at the end.
 				using (response = (HttpWebResponse)req.EndGetResponse(asyncResult))	// end the retrieval of the response
 				{	// response object is not null anymore :)
-				}
 
 				Stream stream = response.GetResponseStream();	// extracting stream out of the response object
 				responseText = new StreamReader(stream).ReadToEnd();	// reading response body out of the response object
@@ -295,6 +293,7 @@ namespace IBM.Fenmeto
 					
 				stream.Close();	// closing the stream resource
 				response.Close();	// closing the response resource
+				}
 			}
 			catch (WebException e)
 			{
@@ -768,7 +767,6 @@ namespace IBM.Fenmeto
 			try {
 				using (resp = (HttpWebResponse)req.EndGetResponse(asyncResult))
 				{
-				}
 
 				string responseJSON;
 				Stream responseStream = resp.GetResponseStream();
@@ -779,6 +777,7 @@ namespace IBM.Fenmeto
 				
 				responseStream.Close();
 				resp.Close();
+				}
 			} catch (WebException e)
 			{
 				HttpWebResponse errorResponse = (HttpWebResponse)e.Response;

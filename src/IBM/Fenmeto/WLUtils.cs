@@ -5,6 +5,7 @@ namespace IBM.Fenmeto
 	using System.Linq;
 	using Newtonsoft.Json.Linq;
 	using Newtonsoft.Json;
+	using System.Web;
 	
 	internal class WLUtils
 	{

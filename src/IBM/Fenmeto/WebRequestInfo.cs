@@ -1,5 +1,7 @@
+using IBM.Fenmeto.DirectUpdate;
 using Newtonsoft.Json.Linq;
 using System;
+using System.IO;
 using System.Net;
 
 namespace IBM.Fenmeto
@@ -14,5 +16,15 @@ namespace IBM.Fenmeto
         public HttpPostListener postListener;
         public String body;
         public String callbackid = "";
+
+        // A direct update download: the response being read, the zip file written, the bytes on
+        // disk before this request and after it, and the package it belongs to.
+        public Stream ReadSourceStream;
+        public Stream WriteDestinationStream;
+        public long BytesRead;
+        public long PrevBytesRead;
+        public WLDirectUpdateListener Listener;
+        public long ChecksumValue;
+        public long PackedSz;
     }
 }

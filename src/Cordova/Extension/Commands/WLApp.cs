@@ -1,6 +1,5 @@
 using Cordova.Extension.Commands;
 using IBM.Fenmeto;
-using Microsoft.Phone.Maps.Services;
 using Microsoft.Phone.Shell;
 using Newtonsoft.Json.Linq;
 using System;

@@ -129,9 +129,6 @@ namespace IBM.Fenmeto.DirectUpdate
                 _wClient.Headers[HttpRequestHeader.Cookie] = cookie;
             }
             listener.onStart(packedSize);
-            // Without this, the whole response would be buffered in memory before
-            // OpenReadCompleted fires, which defeats progress reporting.
-            _wClient.AllowReadStreamBuffering = false;
             _wClient.OpenReadCompleted += new OpenReadCompletedEventHandler(_wclient_OpenReadCompleted);
 
             // Append mode lets a resumed download continue the partial file; the stream is owned
