@@ -429,10 +429,10 @@ namespace IBM.Fenmeto
 
             try
             {
-                string value = wlPreferences[prefName].ToString();
+                object value = wlPreferences[prefName];
                 if (value == null)
                 {
-                    wlPreferences.Add(prefName, prefValue);
+                    wlPreferences[prefName] = prefValue;
                     wlPreferences.Save();
                 }
                 else
@@ -456,8 +456,8 @@ namespace IBM.Fenmeto
             try
             {
                 // Values are stored as objects, so ToString gives the text form of whatever was
-                // saved under this key.
-                string value = wlPreferences[prefName].ToString();
+                // saved under this key; a stored null reads as null.
+                string value = wlPreferences[prefName]?.ToString();
                 return value;
             }
             catch (KeyNotFoundException)

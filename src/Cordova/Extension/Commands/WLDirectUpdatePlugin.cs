@@ -70,7 +70,7 @@ namespace Cordova.Extension.Commands
                 // Index 0 is not read; the values come from indexes 1 and 2.
                 long totalReceived = Convert.ToInt64(jsonArgs[1]);
                 long total = Convert.ToInt64(jsonArgs[2]);
-                progressDialog.update( totalReceived, total );
+                progressDialog.update( total, totalReceived );
             }
             catch (OverflowException e)
             {
