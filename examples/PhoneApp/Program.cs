@@ -4,6 +4,7 @@
 // Typed lines run one at a time on the UI thread. The library's logs go to standard error.
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -71,6 +72,21 @@ namespace PhoneApp
             {
                 case "sendActionToJS":
                     WL.getInstance().sendActionToJS(words[0], words.Length > 1 ? JObject.Parse(words[1]) : null);
+                    break;
+                case "connect":
+                    WLClient.getInstance().connect(new PrintingListener("connect"));
+                    break;
+                case "invoke":
+                    string[] invoke = rest.Split(' ', 3);
+                    WLProcedureInvocationData invocationData = new WLProcedureInvocationData(invoke[0], invoke[1]);
+                    invocationData.setParameters(invoke.Length > 2 ? JArray.Parse(invoke[2]).ToArray<object>() : null);
+                    WLClient.getInstance().invokeProcedure(invocationData, new PrintingListener("invoke"), null);
+                    break;
+                case "logActivity":
+                    WLClient.getInstance().logActivity(rest);
+                    break;
+                case "heartbeat":
+                    WLClient.getInstance().setHeartBeatInterval(int.Parse(rest));
                     break;
                 default:
                     Console.WriteLine("error: unknown command " + command);

@@ -9,58 +9,58 @@ namespace Fenmeto.Tests
         public void PreferenceWrittenIsReadBackAndOutlivesRestart()
         {
             using PhoneAppProcess app = new PhoneAppProcess();
-            Assert.Equal("WLApp1 OK", app.Call("WLApp.writeUserPref [\"color\",\"blue\"]", "^WLApp1 "));
-            Assert.Equal("WLApp2 OK blue", app.Call("WLApp.readUserPref [\"color\"]", "^WLApp2 "));
-            Assert.Equal("WLApp3 OK", app.Call("WLApp.readUserPref [\"never\"]", "^WLApp3 "));
+            Assert.Equal("OK", app.Result("WLApp.writeUserPref [\"color\",\"blue\"]"));
+            Assert.Equal("OK blue", app.Result("WLApp.readUserPref [\"color\"]"));
+            Assert.Equal("OK", app.Result("WLApp.readUserPref [\"never\"]"));
             // A second write replaces the value without saving at once: it is saved at exit.
-            app.Call("WLApp.writeUserPref [\"color\",\"green\"]", "^WLApp4 OK");
+            app.Result("WLApp.writeUserPref [\"color\",\"green\"]");
 
             using PhoneAppProcess again = app.Restart();
-            Assert.Equal("WLApp1 OK green", again.Call("WLApp.readUserPref [\"color\"]", "^WLApp1 "));
+            Assert.Equal("OK green", again.Result("WLApp.readUserPref [\"color\"]"));
         }
 
         [Fact]
         public void NullPreferenceCanBeReadAndOverwritten()
         {
             using PhoneAppProcess app = new PhoneAppProcess();
-            app.Call("WLApp.writeUserPref [\"color\",null]", "^WLApp1 OK");
-            Assert.Equal("WLApp2 OK", app.Call("WLApp.readUserPref [\"color\"]", "^WLApp2 "));
-            app.Call("WLApp.writeUserPref [\"color\",\"red\"]", "^WLApp3 OK");
-            Assert.Equal("WLApp4 OK red", app.Call("WLApp.readUserPref [\"color\"]", "^WLApp4 "));
+            app.Result("WLApp.writeUserPref [\"color\",null]");
+            Assert.Equal("OK", app.Result("WLApp.readUserPref [\"color\"]"));
+            app.Result("WLApp.writeUserPref [\"color\",\"red\"]");
+            Assert.Equal("OK red", app.Result("WLApp.readUserPref [\"color\"]"));
         }
 
         [Fact]
         public void ServerUrlDefaultsToPropertiesAndIsSetWithoutTrailingSlash()
         {
             using PhoneAppProcess app = new PhoneAppProcess();
-            Assert.Equal("WLApp1 OK http://localhost:10080/fenmeto", app.Call("WLApp.getServerUrl [\"\"]", "^WLApp1 "));
-            app.Call("WLApp.setServerUrl [\"http://localhost:10081/other/\"]", "^WLApp2 OK");
-            Assert.Equal("WLApp3 OK http://localhost:10081/other", app.Call("WLApp.getServerUrl [\"\"]", "^WLApp3 "));
+            Assert.Equal("OK http://localhost:10080/fenmeto", app.Result("WLApp.getServerUrl [\"\"]"));
+            app.Result("WLApp.setServerUrl [\"http://localhost:10081/other/\"]");
+            Assert.Equal("OK http://localhost:10081/other", app.Result("WLApp.getServerUrl [\"\"]"));
         }
 
         [Fact]
         public void ConfigurationFileIsReadIntoSettingsAtLaunch()
         {
             using PhoneAppProcess app = new PhoneAppProcess();
-            Assert.Equal("WLApp1 OK <url>http://localhost:10080/fenmeto</url>", app.Call("WLApp.readUserPref [\"wl.url\"]", "^WLApp1 "));
+            Assert.Equal("OK <url>http://localhost:10080/fenmeto</url>", app.Result("WLApp.readUserPref [\"wl.url\"]"));
         }
 
         [Fact]
         public void CookiesAreSetListedAndDeletedByName()
         {
             using PhoneAppProcess app = new PhoneAppProcess();
-            app.Call("WLApp.setCookie [\"{\\\"name\\\":\\\"a\\\",\\\"value\\\":\\\"1\\\"}\"]", "^WLApp1 OK");
-            app.Call("WLApp.setCookie [\"{\\\"Name\\\":\\\"b\\\",\\\"Value\\\":\\\"2\\\"}\"]", "^WLApp2 OK");
-            string both = app.Call("WLApp.getCookies [\"\"]", "^WLApp3 ");
+            app.Result("WLApp.setCookie [\"{\\\"name\\\":\\\"a\\\",\\\"value\\\":\\\"1\\\"}\"]");
+            app.Result("WLApp.setCookie [\"{\\\"Name\\\":\\\"b\\\",\\\"Value\\\":\\\"2\\\"}\"]");
+            string both = app.Result("WLApp.getCookies [\"\"]");
             Assert.Contains("\"name\":\"a\",\"value\":\"1\"", both);
             Assert.Contains("\"name\":\"b\",\"value\":\"2\"", both);
 
-            app.Call("WLApp.deleteCookie [\"a\"]", "^WLApp4 OK");
-            string rest = app.Call("WLApp.getCookies [\"\"]", "^WLApp5 ");
+            app.Result("WLApp.deleteCookie [\"a\"]");
+            string rest = app.Result("WLApp.getCookies [\"\"]");
             Assert.DoesNotContain("\"name\":\"a\"", rest);
             Assert.Contains("\"name\":\"b\"", rest);
 
-            Assert.Equal("WLApp6 ERROR result:error", app.Call("WLApp.setCookie [\"{\\\"value\\\":\\\"1\\\"}\"]", "^WLApp6 "));
+            Assert.Equal("ERROR result:error", app.Result("WLApp.setCookie [\"{\\\"value\\\":\\\"1\\\"}\"]"));
         }
     }
 }

@@ -61,6 +61,14 @@ namespace Fenmeto.Tests
             return Expect(pattern);
         }
 
+        /// <summary>Types a Service.action line and answers its first result without the callback id, as "OK blue".</summary>
+        public string Result(string line)
+        {
+            string service = line.Substring(0, line.IndexOf('.'));
+            string result = Call(line, "^" + service + "\\d+ (OK|ERROR)");
+            return result.Substring(result.IndexOf(' ') + 1);
+        }
+
         /// <summary>Every line printed for what was typed so far, up to a marker that prints a line of its own.</summary>
         public List<string> Printed()
         {

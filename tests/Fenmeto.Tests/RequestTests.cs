@@ -1,0 +1,39 @@
+using Xunit;
+
+namespace Fenmeto.Tests
+{
+    /// <summary>Adapter procedures, activity and heartbeat requests against the server stand-in.</summary>
+    [Collection("server")]
+    public class RequestTests
+    {
+        [Fact]
+        public void ProcedureResultOrItsErrors()
+        {
+            using ServerRun server = new ServerRun();
+            using PhoneAppProcess app = new PhoneAppProcess();
+            app.Call("connect", "^connect onSuccess \\{\"isSuccessful\":true");
+            Assert.Equal("invoke onSuccess {\"isSuccessful\":true,\"result\":5}", app.Call("invoke Calculator add [2,3]", "^invoke "));
+            Assert.Equal("invoke onFailure PROCEDURE_ERROR Procedure invocation errorCode. Procedure 'nothing' of adapter 'Calculator' does not exist",
+                app.Call("invoke Calculator nothing [1]", "^invoke "));
+        }
+
+        [Fact]
+        public void ActivityAndHeartbeatsReachTheServer()
+        {
+            using ServerRun server = new ServerRun();
+            using PhoneAppProcess app = new PhoneAppProcess();
+            app.Call("connect", "^connect onSuccess \\{\"isSuccessful\":true");
+            app.Send("logActivity started");
+            server.Expect("/logactivity 200 activity: started$");
+
+            app.Send("heartbeat 1");
+            server.Expect("/heartbeat 200 heartbeat$", 3);
+            server.Expect("/heartbeat 200 heartbeat$", 3);
+            app.Send("heartbeat 0");
+            app.Printed();
+            server.Drain();
+            System.Threading.Thread.Sleep(2500);
+            Assert.DoesNotContain(server.Drain(), line => line.Contains("heartbeat"));
+        }
+    }
+}
