@@ -28,3 +28,60 @@ namespace PhoneApp
         }
     }
 }
+
+namespace PhoneApp
+{
+    using System.Collections.Generic;
+    using Newtonsoft.Json.Linq;
+
+    /// <summary>
+    /// The app's login handler: the server's login-required answer ({"authRequired":true}) is its
+    /// challenge. It answers with the form login or with adapter authentication when typed.
+    /// </summary>
+    public class LoginChallengeHandler : ChallengeHandler
+    {
+        public LoginChallengeHandler() : base("SampleAppRealm")
+        {
+        }
+
+        public override bool isCustomResponse(WLResponse response)
+        {
+            JToken authRequired = response?.getResponseJSON()?["authRequired"];
+            return authRequired != null && authRequired.Type == JTokenType.Boolean && (bool)authRequired;
+        }
+
+        public override void handleChallenge(JObject challenge)
+        {
+            Console.WriteLine("[login] login needed: " + challenge?["errorMsg"]);
+        }
+
+        public override void onSuccess(WLResponse response)
+        {
+            if (isCustomResponse(response))
+            {
+                handleChallenge(response.getResponseJSON());
+                return;
+            }
+            Console.WriteLine("[login] logged in");
+            submitSuccess(response);
+        }
+
+        public override void onFailure(WLFailResponse response)
+        {
+            Console.WriteLine("[login] failed " + response.getErrorCode().toString() + " " + response.getErrorMsg());
+            submitFailure(response);
+        }
+
+        public void login(string user, string password)
+        {
+            submitLoginForm("login", new Dictionary<string, string> { { "username", user }, { "password", password } }, null, 30000, "POST");
+        }
+
+        public void loginWithAdapter(string user, string password)
+        {
+            WLProcedureInvocationData invocationData = new WLProcedureInvocationData("AuthAdapter", "submitAuthentication");
+            invocationData.setParameters(new object[] { user, password });
+            submitAdapterAuthentication(invocationData, null);
+        }
+    }
+}

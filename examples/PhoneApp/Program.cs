@@ -17,6 +17,7 @@ namespace PhoneApp
     public static class Program
     {
         private static readonly Bridge bridge = new Bridge();
+        private static readonly LoginChallengeHandler loginHandler = new LoginChallengeHandler();
 
         public static void Main()
         {
@@ -39,6 +40,7 @@ namespace PhoneApp
                         userAgentKnown.Set();
                     });
                     WL.getInstance().addActionReceiver(new NativeActionReceiver());
+                    WLClient.getInstance().registerChallengeHandler(loginHandler);
                 });
                 // The page is loaded before the user can type.
                 userAgentKnown.Wait(TimeSpan.FromSeconds(10));
@@ -87,6 +89,18 @@ namespace PhoneApp
                     break;
                 case "heartbeat":
                     WLClient.getInstance().setHeartBeatInterval(int.Parse(rest));
+                    break;
+                case "login":
+                    loginHandler.login(words[0], words[1]);
+                    break;
+                case "login.adapter":
+                    loginHandler.loginWithAdapter(words[0], words[1]);
+                    break;
+                case "tap":
+                    if (!System.Windows.Controls.Primitives.Popup.Tap(rest))
+                    {
+                        Console.WriteLine("error: no open popup shows " + rest);
+                    }
                     break;
                 default:
                     Console.WriteLine("error: unknown command " + command);

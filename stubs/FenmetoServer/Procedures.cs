@@ -10,7 +10,8 @@ namespace FenmetoServer
     {
         private delegate JsonObject Procedure(Session session, JsonArray parameters);
 
-        private static readonly Dictionary<string, Procedure> procedures = new Dictionary<string, Procedure>
+        /// <summary>The procedure table, by "adapter.procedure".</summary>
+        private Dictionary<string, Procedure> Procedures() => new Dictionary<string, Procedure>
         {
             // The sum of the numbers it is given.
             ["Calculator.add"] = (session, parameters) => new JsonObject
@@ -18,7 +19,46 @@ namespace FenmetoServer
                 ["isSuccessful"] = true,
                 ["result"] = parameters.Sum(p => p.GetValue<double>()),
             },
+            // Protected: the user logged in, once there is one.
+            ["Account.whoami"] = (session, parameters) => session.User == null ? LoginRequired() : new JsonObject
+            {
+                ["isSuccessful"] = true,
+                ["user"] = session.User,
+            },
+            ["AuthAdapter.submitAuthentication"] = SubmitAuthentication,
         };
+
+        /// <summary>Adapter authentication: [user, password] logs the session in.</summary>
+        private JsonObject SubmitAuthentication(Session session, JsonArray parameters)
+        {
+            return LogIn(session, parameters.Count > 0 ? (string)parameters[0] : null, parameters.Count > 1 ? (string)parameters[1] : null)
+                ? new JsonObject { ["isSuccessful"] = true, ["authRequired"] = false, ["user"] = session.User }
+                : LoginRequired();
+        }
+
+        /// <summary>The form login, POST &lt;app URL&gt;login with username and password.</summary>
+        private Reply Login(Session session, string user, string password)
+        {
+            return LogIn(session, user, password)
+                ? Json(200, new JsonObject { ["authRequired"] = false, ["user"] = user }, "logged in " + user)
+                : Json(200, LoginRequired(), "login refused");
+        }
+
+        private bool LogIn(Session session, string user, string password)
+        {
+            if (user != null && options.Users.TryGetValue(user, out string known) && known == password)
+            {
+                session.User = user;
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>What a protected resource answers until the session has logged in.</summary>
+        private static JsonObject LoginRequired()
+        {
+            return new JsonObject { ["authRequired"] = true, ["errorMsg"] = "Login required" };
+        }
 
         private Reply Query(Session session, string adapter, string procedure, string parameters)
         {

@@ -33,8 +33,13 @@ namespace FenmetoServer
         private readonly ConcurrentDictionary<string, Session> sessions = new ConcurrentDictionary<string, Session>();
         private readonly ConcurrentDictionary<string, Client> clients = new ConcurrentDictionary<string, Client>();
 
+        private readonly Options options;
+        private readonly System.Collections.Generic.Dictionary<string, Procedure> procedures;
+
         private Server(string[] args)
         {
+            options = Options.Parse(args);
+            procedures = Procedures();
             WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
             builder.WebHost.UseUrls(Url);
@@ -87,7 +92,7 @@ namespace FenmetoServer
                 Func<string, string> param = name => form.ContainsKey(name) ? form[name].ToString() : request.Query.ContainsKey(name) ? request.Query[name].ToString() : null;
                 if (app.Success)
                 {
-                    reply = App(request, session, app.Groups["action"].Value, param);
+                    reply = App(request, session, app.Groups["app"].Value, app.Groups["action"].Value, param);
                 }
                 else if (path == Context + "/authorization/v1/clients/instance" && request.Method == "POST")
                 {
@@ -141,7 +146,7 @@ namespace FenmetoServer
         }
 
         /// <summary>Requests to the app URL: the realms first, then the action.</summary>
-        private Reply App(HttpRequest request, Session session, string action, Func<string, string> param)
+        private Reply App(HttpRequest request, Session session, string appId, string action, Func<string, string> param)
         {
             string clientId = request.Headers["X-WL-ClientId"];
             if (clientId != null && clients.ContainsKey(clientId) && CheckSignedClientId(request.Headers["X-WL-S-ClientId"]) != clientId)
@@ -149,17 +154,15 @@ namespace FenmetoServer
                 return Error(401, "AUTHORIZATION_FAILURE", "X-WL-S-ClientId is not signed by client " + clientId);
             }
 
-            JsonObject challenges = new JsonObject();
-            if (session.InstanceId == null || request.Headers["WL-Instance-Id"].ToString() != session.InstanceId)
+            // The login form is answered before the realms, as a login page is.
+            if (action == "login")
             {
-                session.InstanceId = NewId();
-                challenges["wl_antiXSRFRealm"] = new JsonObject { ["WL-Instance-Id"] = session.InstanceId };
+                return Login(session, param("username"), param("password"));
             }
-            if (challenges.Count > 0)
+            Reply refused = Realms(request, session, appId);
+            if (refused != null)
             {
-                Reply challenge = Json(403, new JsonObject { ["challenges"] = challenges }, "challenges " + string.Join(",", challenges.Select(c => c.Key)));
-                challenge.Headers["WWW-Authenticate"] = "WL-Composite-Challenge";
-                return challenge;
+                return refused;
             }
 
             switch (action)
@@ -252,6 +255,11 @@ namespace FenmetoServer
         {
             public string Id;
             public string InstanceId;
+            public readonly System.Collections.Generic.HashSet<string> Passed = new System.Collections.Generic.HashSet<string>();
+            public string ChallengeData;
+            public string DeviceToken;
+            /// <summary>The user logged in, or null.</summary>
+            public string User;
         }
 
         private sealed class Client
