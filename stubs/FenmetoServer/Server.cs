@@ -98,6 +98,14 @@ namespace FenmetoServer
                 {
                     reply = Register(param("CSR"));
                 }
+                else if (path == Context + "/authorization/v1/authorization" && request.Method == "GET")
+                {
+                    reply = Authorize(session, param);
+                }
+                else if (path == Context + "/authorization/v1/token" && request.Method == "POST")
+                {
+                    reply = Token(request, param);
+                }
                 else
                 {
                     reply = NotFound(path);

@@ -49,8 +49,15 @@ namespace Fenmeto.Tests
             return new PhoneAppProcess(Install);
         }
 
+        /// <summary>The bridge's calls so far: each Service.action line gets the callback id &lt;Service&gt;&lt;calls&gt;.</summary>
+        private int calls;
+
         public void Send(string line)
         {
+            if (Regex.IsMatch(line, "^[A-Z]\\w*\\.\\w+( |$)"))
+            {
+                calls++;
+            }
             process.StandardInput.WriteLine(line);
         }
 
@@ -65,7 +72,8 @@ namespace Fenmeto.Tests
         public string Result(string line)
         {
             string service = line.Substring(0, line.IndexOf('.'));
-            string result = Call(line, "^" + service + "\\d+ (OK|ERROR)");
+            Send(line);
+            string result = Expect("^" + service + calls + " ");
             return result.Substring(result.IndexOf(' ') + 1);
         }
 
