@@ -24,6 +24,10 @@ namespace FenmetoServer
         /// <summary>--user name:password, repeatable: who may log in.</summary>
         public readonly Dictionary<string, string> Users = new Dictionary<string, string>();
 
+        /// <summary>--updates folder: the update packages served; --pace n: served at n bytes a second.</summary>
+        public string Updates;
+        public int Pace;
+
         public static Options Parse(string[] args)
         {
             Options options = new Options();
@@ -37,6 +41,8 @@ namespace FenmetoServer
                     case "--authenticity": options.Authenticity = true; break;
                     case "--app-id": options.AppId = args[++i]; break;
                     case "--device-provisioning": options.DeviceProvisioning = true; break;
+                    case "--updates": options.Updates = args[++i]; break;
+                    case "--pace": options.Pace = int.Parse(args[++i]); break;
                     case "--user":
                         string[] user = args[++i].Split(':', 2);
                         options.Users[user[0]] = user[1];

@@ -86,6 +86,11 @@ namespace FenmetoServer
             {
                 reply = await Echo(request);
             }
+            else if (request.Method == "GET" && UpdateFile(path) is string update)
+            {
+                await ServeUpdate(context, update);
+                return;
+            }
             else
             {
                 IFormCollection form = request.HasFormContentType ? await request.ReadFormAsync() : FormCollection.Empty;

@@ -148,8 +148,9 @@ namespace IBM.Fenmeto.DirectUpdate
             {
                 return;
             }
-            // Cancellation completes through _wclient_OpenReadCompleted with Cancelled set, which
-            // closes the file and reports CANCELLED.
+            // Cancellation completes through _wclient_OpenReadCompleted with Cancelled set, or,
+            // once the file is being read, through _bgWorker_RunWorkerCompleted; both close the
+            // file and report CANCELLED.
             _wClient.CancelAsync();
             _wClient = null;
         }
@@ -216,7 +217,8 @@ namespace IBM.Fenmeto.DirectUpdate
 
             }
 
-            while ((_bytesRead = wReqInfo.ReadSourceStream.Read(scratchBuf, 0, scratchBuf.Length)) != 0)
+            // stop() clears _wClient; reading then ends, leaving the bytes so far on disk.
+            while (_wClient != null && (_bytesRead = wReqInfo.ReadSourceStream.Read(scratchBuf, 0, scratchBuf.Length)) != 0)
             {
                 wReqInfo.WriteDestinationStream.Write(scratchBuf, 0, _bytesRead);
                 recvdBytes += _bytesRead;
@@ -226,7 +228,9 @@ namespace IBM.Fenmeto.DirectUpdate
                 // zero PackedSz throws DivideByZeroException here.
                 spentTmpPercntage = (int)((recvdBytesLong * 100) / wholeFileSize);
 
-                // Absolute position, e.g. 4096 resumed plus 8192 read reports 12288.
+                // Absolute position, e.g. 4096 resumed plus 8192 read reports 12288. Each report
+                // gets its own arguments, since the UI thread reads them after this loop moves on.
+                TaskArguments = new object[3];
                 TaskArguments[0] = recvdBytesLong + wReqInfo.PrevBytesRead;
                 TaskArguments[1] = wholeFileSize;
                 WLDirectUpdateListener listener = wReqInfo.Listener;
@@ -272,7 +276,8 @@ namespace IBM.Fenmeto.DirectUpdate
             wReqInfo.WriteDestinationStream.Close();
             
             // Cleared before reporting so a listener may start a new download from inside
-            // onFinish.
+            // onFinish; already null when stop() ended the download.
+            bool stopped = _wClient == null;
             _wClient = null;
 
             WLUtils.LOG("wReqInfo.BytesRead" + wReqInfo.BytesRead);
@@ -280,12 +285,13 @@ namespace IBM.Fenmeto.DirectUpdate
             WLUtils.LOG("wReqInfo.PrevBytesRead" + wReqInfo.PrevBytesRead);
             try
             {
-                // A short or overlong file is treated as a network failure; the partial zip is
-                // kept so the next start with the same checksum can resume.
+                // A stopped download is cancelled, and a short or overlong file is treated as a
+                // network failure; the partial zip is kept so the next start with the same
+                // checksum can resume.
                 if (wReqInfo.PackedSz != wReqInfo.BytesRead)
                 {
                     _wClient = null;
-                    wReqInfo.Listener.onFinish(WLDirectUpdateStatus.FAILURE_NETWORK_PROBLEM);
+                    wReqInfo.Listener.onFinish(stopped ? WLDirectUpdateStatus.CANCELLED : WLDirectUpdateStatus.FAILURE_NETWORK_PROBLEM);
                     return;
                 }
 
