@@ -85,3 +85,32 @@ namespace PhoneApp
         }
     }
 }
+
+namespace PhoneApp
+{
+    /// <summary>The app's push listeners: each prints what reaches it.</summary>
+    public class PushPrinter : WLOnReadyToSubscribeListener, WLNotificationListener, WLEventSourceListener
+    {
+        private readonly string alias;
+
+        public PushPrinter(string alias = null)
+        {
+            this.alias = alias;
+        }
+
+        public void onReadyToSubscribe()
+        {
+            Console.WriteLine("[push] ready to subscribe");
+        }
+
+        public void onMessage(string properties, string payload)
+        {
+            Console.WriteLine("[push] notification " + Bridge.OneLine(payload));
+        }
+
+        public void onReceive(string properties, string payload)
+        {
+            Console.WriteLine("[push] " + alias + " received " + Bridge.OneLine(payload));
+        }
+    }
+}

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using IBM.Fenmeto;
+using Microsoft.Phone.Notification;
 using Microsoft.Phone.Shell;
 using Newtonsoft.Json.Linq;
 
@@ -41,6 +42,8 @@ namespace PhoneApp
                     });
                     WL.getInstance().addActionReceiver(new NativeActionReceiver());
                     WLClient.getInstance().registerChallengeHandler(loginHandler);
+                    WLClient.getInstance().getPush().onReadyToSubscribeListener = new PushPrinter();
+                    WLClient.getInstance().getPush().notificationListener = new PushPrinter();
                 });
                 // The page is loaded before the user can type.
                 userAgentKnown.Wait(TimeSpan.FromSeconds(10));
@@ -96,6 +99,32 @@ namespace PhoneApp
                 case "login.adapter":
                     loginHandler.loginWithAdapter(words[0], words[1]);
                     break;
+                case "push.register":
+                    string[] source = rest.Split(' ');
+                    WLClient.getInstance().getPush().registerEventSourceCallback(source[0], source[1], source[2], new PushPrinter(source[0]));
+                    break;
+                case "push.subscribe":
+                    WLClient.getInstance().getPush().subscribe(rest, null, new PrintingListener(command));
+                    break;
+                case "push.unsubscribe":
+                    WLClient.getInstance().getPush().unsubscribe(rest, new PrintingListener(command));
+                    break;
+                case "push.subscribeTag":
+                    WLClient.getInstance().getPush().subscribeTag(rest, null, new PrintingListener(command));
+                    break;
+                case "push.unsubscribeTag":
+                    WLClient.getInstance().getPush().unsubscribeTag(rest, new PrintingListener(command));
+                    break;
+                case "push.state":
+                    Console.WriteLine("push.state " + rest + " isSubscribed " + WLClient.getInstance().getPush().isSubscribed(rest) + " isTagSubscribed " + WLClient.getInstance().getPush().isTagSubscribed(rest));
+                    break;
+                case "push.toast":
+                    // The push service hands the app's channel a toast, as key and value pairs.
+                    Channel().DeliverToast(JObject.Parse(rest).Properties().ToDictionary(p => p.Name, p => (string)p.Value));
+                    break;
+                case "push.raw":
+                    Channel().DeliverRaw(rest);
+                    break;
                 case "tap":
                     if (!System.Windows.Controls.Primitives.Popup.Tap(rest))
                     {
@@ -106,6 +135,12 @@ namespace PhoneApp
                     Console.WriteLine("error: unknown command " + command);
                     break;
             }
+        }
+
+        /// <summary>The push channel the library opened for the app.</summary>
+        private static HttpNotificationChannel Channel()
+        {
+            return HttpNotificationChannel.Find("WLPushChannel") ?? throw new InvalidOperationException("no push channel is open");
         }
 
         /// <summary>Runs the action on the UI thread and waits for it; an exception is printed.</summary>

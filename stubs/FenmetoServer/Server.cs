@@ -185,7 +185,10 @@ namespace FenmetoServer
                     {
                         ["isSuccessful"] = true,
                         ["applicationVersion"] = request.Headers["x-wl-app-version"].ToString(),
+                        ["notificationSubscriptionState"] = SubscriptionState(PushOf(request, session), session),
                     });
+                case "notifications":
+                    return Notifications(PushOf(request, session), session, param);
                 case "query":
                     return Query(session, param("adapter"), param("procedure"), param("parameters"));
                 case "logactivity":

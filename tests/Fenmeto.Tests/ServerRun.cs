@@ -22,6 +22,13 @@ namespace Fenmeto.Tests
 
         public string Expect(string pattern, int seconds = 15)
         {
+            List<string> seen = Until(pattern, seconds);
+            return seen[seen.Count - 1];
+        }
+
+        /// <summary>Every line printed up to and including the first matching the pattern.</summary>
+        public List<string> Until(string pattern, int seconds = 15)
+        {
             List<string> seen = new List<string>();
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (lines.TryTake(out string line, end - DateTime.UtcNow > TimeSpan.Zero ? end - DateTime.UtcNow : TimeSpan.Zero))
@@ -29,7 +36,7 @@ namespace Fenmeto.Tests
                 seen.Add(line);
                 if (Regex.IsMatch(line, pattern))
                 {
-                    return line;
+                    return seen;
                 }
             }
             Assert.Fail("the server printed no line matching " + pattern + "; it printed:\n" + string.Join("\n", seen));
