@@ -64,22 +64,13 @@ namespace System.Windows
 
     public struct Thickness
     {
-        public Thickness(double uniformLength) : this(uniformLength, uniformLength, uniformLength, uniformLength)
+        public Thickness(double uniformLength)
         {
         }
 
         public Thickness(double left, double top, double right, double bottom)
         {
-            Left = left;
-            Top = top;
-            Right = right;
-            Bottom = bottom;
         }
-
-        public double Left { get; set; }
-        public double Top { get; set; }
-        public double Right { get; set; }
-        public double Bottom { get; set; }
     }
 
     public struct Size
@@ -98,34 +89,24 @@ namespace System.Windows
     {
         public Rect(double x, double y, double width, double height)
         {
-            X = x;
-            Y = y;
-            Width = width;
-            Height = height;
         }
-
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Width { get; set; }
-        public double Height { get; set; }
     }
 
-    public enum HorizontalAlignment { Left, Center, Right, Stretch }
-    public enum VerticalAlignment { Top, Center, Bottom, Stretch }
+    public enum HorizontalAlignment { Stretch, Center }
+    public enum VerticalAlignment { Stretch, Top, Center }
     public enum Visibility { Visible, Collapsed }
     public enum FlowDirection { LeftToRight, RightToLeft }
-    public enum TextAlignment { Left, Center, Right }
+    public enum TextAlignment { Left }
     public enum TextWrapping { NoWrap, Wrap }
-    public enum LineStackingStrategy { MaxHeight, BlockLineHeight }
+    public enum LineStackingStrategy { MaxHeight }
 
     public struct FontWeight
     {
-        internal int Weight;
     }
 
     public static class FontWeights
     {
-        public static FontWeight ExtraBold => new FontWeight { Weight = 800 };
+        public static FontWeight ExtraBold => new FontWeight();
     }
 
     public class Style
@@ -367,7 +348,7 @@ namespace System.Windows.Media
         public Color Color { get; set; }
     }
 
-    public enum Stretch { None, Fill, Uniform, UniformToFill }
+    public enum Stretch { None, Fill }
 
     public abstract class ImageSource
     {
@@ -385,7 +366,7 @@ namespace System.Windows.Media.Imaging
 namespace System.Windows.Controls
 {
     public enum Orientation { Vertical, Horizontal }
-    public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
+    public enum ScrollBarVisibility { Disabled, Auto }
 
     /// <summary>Children join the panel's tree when added and leave it when removed.</summary>
     public class UIElementCollection : Collection<UIElement>

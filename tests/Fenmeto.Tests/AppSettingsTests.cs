@@ -34,8 +34,14 @@ namespace Fenmeto.Tests
         {
             using PhoneAppProcess app = new PhoneAppProcess();
             Assert.Equal("OK http://localhost:10080/fenmeto", app.Result("WLApp.getServerUrl [\"\"]"));
+            string session = app.Result("WLAuthorizationManagerPlugin.getWlSessionId [\"\"]");
+            app.Send("WLNativeXHRPlugin.addGlobalHeader [\"{\\\"headerName\\\":\\\"X-A\\\",\\\"headerValue\\\":\\\"1\\\"}\"]");
+
             app.Result("WLApp.setServerUrl [\"http://localhost:10081/other/\"]");
             Assert.Equal("OK http://localhost:10081/other", app.Result("WLApp.getServerUrl [\"\"]"));
+            // Nothing tied to the old server carries over: a new session, no global headers of before.
+            Assert.NotEqual(session, app.Result("WLAuthorizationManagerPlugin.getWlSessionId [\"\"]"));
+            Assert.DoesNotContain("X-A", app.Result("WLNativeXHRPlugin.getGlobalHeaders [\"\"]"));
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -16,7 +15,7 @@ namespace Fenmeto.Tests
     public sealed class PhoneAppProcess : IDisposable
     {
         private readonly Process process;
-        private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+        private readonly PrintedLines lines = new PrintedLines();
         private readonly StringBuilder log = new StringBuilder();
 
         public PhoneAppProcess(string install = null)
@@ -93,24 +92,7 @@ namespace Fenmeto.Tests
         /// <summary>Every printed line up to and including the first matching the pattern.</summary>
         public List<string> Until(string pattern, int seconds = 15)
         {
-            List<string> seen = new List<string>();
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (lines.TryTake(out string line, Remaining(end)))
-            {
-                seen.Add(line);
-                if (Regex.IsMatch(line, pattern))
-                {
-                    return seen;
-                }
-            }
-            Assert.Fail("no line matched " + pattern + "; printed:\n" + string.Join("\n", seen) + "\nlog:\n" + Log);
-            return null;
-        }
-
-        private static TimeSpan Remaining(DateTime end)
-        {
-            TimeSpan left = end - DateTime.UtcNow;
-            return left > TimeSpan.Zero ? left : TimeSpan.Zero;
+            return lines.Until(pattern, seconds, "\nlog:\n" + Log);
         }
 
         public string Log

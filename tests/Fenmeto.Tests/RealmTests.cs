@@ -24,6 +24,11 @@ namespace Fenmeto.Tests
             again.Send("connect");
             Assert.DoesNotContain(again.Until(Connected), line => line.Contains("message box"));
             server.Expect("challenges wl_antiXSRFRealm,wl_remoteDisableRealm$");
+
+            // Another notice has another id: it is shown.
+            server.Dispose();
+            using ServerRun other = new ServerRun("--notice", "Maintenance again");
+            Assert.Equal("[message box] Maintenance again", again.Call("connect", "^\\[message box\\]"));
         }
 
         [Fact]
