@@ -31,6 +31,8 @@ namespace Fenmeto.Tests
             server.Expect("/heartbeat 200 heartbeat$", 3);
             app.Send("heartbeat 0");
             app.Printed();
+            // A heartbeat sent just before may still arrive.
+            System.Threading.Thread.Sleep(500);
             server.Drain();
             System.Threading.Thread.Sleep(2500);
             Assert.DoesNotContain(server.Drain(), line => line.Contains("heartbeat"));

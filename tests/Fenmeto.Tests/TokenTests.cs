@@ -52,6 +52,9 @@ namespace Fenmeto.Tests
             string code = Code(app);
             app.Result("WLAuthorizationManagerPlugin.invokeTokenRequestWithGrantCode [\"" + code + "\"]");
             Assert.StartsWith("ERROR {\"error\":\"invalid_grant\"", app.Result("WLAuthorizationManagerPlugin.invokeTokenRequestWithGrantCode [\"" + code + "\"]"));
+            // The library follows an error status with a generic failure; the plug-in answers it
+            // on its current callback id, so it is awaited before the next call.
+            app.Expect("^WLAuthorizationManagerPlugin\\d+ ERROR$");
             Assert.StartsWith("ERROR {\"error\":\"invalid_grant\"", app.Result("WLAuthorizationManagerPlugin.invokeTokenRequestWithGrantCode [\"nevergiven\"]"));
         }
 
