@@ -216,7 +216,7 @@ namespace FenmetoServer
             serial[0] &= 0x7f;
             using X509Certificate2 certificate = certificateRequest.Create(new X500DistinguishedName("CN=Fenmeto server stand-in"),
                 X509SignatureGenerator.CreateForRSA(authority, RSASignaturePadding.Pkcs1), DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(1), serial);
-            clients[clientId] = new Client { Id = clientId, Key = key, Registration = payload };
+            clients[clientId] = new Client { Key = key, Registration = payload };
             return Json(200, new JsonObject { ["certificate"] = Convert.ToBase64String(certificate.RawData) }, "client " + clientId);
         }
 
@@ -226,7 +226,13 @@ namespace FenmetoServer
             RSAParameters key = default;
             JsonObject payload = jws == null ? null : Jws.Verify(jws, out key);
             string clientId = (string)payload?["clientId"];
-            return clientId != null && clients.TryGetValue(clientId, out Client client) && Jws.SameKey(client.Key, key) ? clientId : null;
+            return clientId != null && SignedBy(clientId, key) ? clientId : null;
+        }
+
+        /// <summary>Whether the key that signed a JWS is the one the client registered.</summary>
+        private bool SignedBy(string clientId, RSAParameters key)
+        {
+            return clients.TryGetValue(clientId, out Client client) && Jws.SameKey(client.Key, key);
         }
 
         private async Task<Reply> Echo(HttpRequest request)
@@ -280,7 +286,6 @@ namespace FenmetoServer
 
         private sealed class Client
         {
-            public string Id;
             public RSAParameters Key;
             public JsonObject Registration;
         }

@@ -42,7 +42,7 @@ namespace FenmetoServer
             }
             RSAParameters key = default;
             JsonObject signed = Jws.Verify(request.Headers["X-WL-Authenticate"].ToString(), out key);
-            if (signed == null || (string)signed["code"] != code || !Jws.SameKey(key, clients[clientId].Key))
+            if (signed == null || (string)signed["code"] != code || !SignedBy(clientId, key))
             {
                 return OAuthError("invalid_client", "X-WL-Authenticate is not the code signed by the client's key");
             }

@@ -17,7 +17,7 @@ namespace Fenmeto.Tests
         }
 
         /// <summary>The JSON the plug-in answers a send with; the callback is kept.</summary>
-        private static JObject Send(PhoneAppProcess app, string url, string method, string headers, string body = "")
+        internal static JObject Send(PhoneAppProcess app, string url, string method, string headers, string body = "")
         {
             string options = new JObject { ["url"] = url, ["method"] = method, ["body"] = body, ["headers"] = JObject.Parse(headers), ["timeout"] = "5000" }.ToString(Newtonsoft.Json.Formatting.None);
             string result = app.Result("WLNativeXHRPlugin.send " + new JArray(options).ToString(Newtonsoft.Json.Formatting.None));

@@ -16,9 +16,7 @@ namespace Fenmeto.Tests
         {
             string clientId = app.Result("WLAuthorizationManagerPlugin.getClientId [\"\"]").Split(' ').Last();
             string url = "/authorization/v1/authorization?response_type=code&client_id=" + clientId + "&redirect_uri=http%3A%2F%2Fmfpredirecturi&scope=profile";
-            string options = new JObject { ["url"] = url, ["method"] = "GET", ["headers"] = new JObject(), ["timeout"] = "5000" }.ToString(Newtonsoft.Json.Formatting.None);
-            string result = app.Result("WLNativeXHRPlugin.send " + new JArray(options).ToString(Newtonsoft.Json.Formatting.None));
-            JObject answer = JObject.Parse(result.Substring(3, result.Length - 3 - " keep".Length));
+            JObject answer = NativeXhrTests.Send(app, url, "GET", "{}");
             Assert.Equal(222, (int)answer["status"]);
             Assert.Equal("wl-oauth-prevent-redirect", (string)answer["statusText"]);
             string redirect = (string)answer["wlFailureStatus"];
