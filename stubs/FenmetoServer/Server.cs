@@ -217,7 +217,7 @@ namespace FenmetoServer
             using X509Certificate2 certificate = certificateRequest.Create(new X500DistinguishedName("CN=Fenmeto server stand-in"),
                 X509SignatureGenerator.CreateForRSA(authority, RSASignaturePadding.Pkcs1), DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(1), serial);
             clients[clientId] = new Client { Key = key, Registration = payload };
-            return Json(200, new JsonObject { ["certificate"] = Convert.ToBase64String(certificate.RawData) }, "client " + clientId);
+            return Json(200, new JsonObject { ["isSuccessful"] = true, ["certificate"] = Convert.ToBase64String(certificate.RawData) }, "client " + clientId);
         }
 
         /// <summary>The registered client whose key signed this JWS of {"clientId":...}; null when none did.</summary>

@@ -6,7 +6,7 @@ namespace Fenmeto.Tests
     [Collection("server")]
     public class RealmTests
     {
-        private const string Connected = "^connect onSuccess \\{\"isSuccessful\":true";
+        private const string Connected = "^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"";
 
         [Fact]
         public void NoticeIsShownOnceAcrossRestarts()
@@ -61,7 +61,7 @@ namespace Fenmeto.Tests
             using (ServerRun server = new ServerRun("--authenticity", "--app-id", "OtherApp"))
             using (PhoneAppProcess app = new PhoneAppProcess())
             {
-                Assert.Equal("[popup] shown: Initialization failed | Application authentication failed | [Close]", app.Call("connect", "^\\[popup\\]|^connect onSuccess \\{\"isSuccessful\""));
+                Assert.Equal("[popup] shown: Initialization failed | Application authentication failed | [Close]", app.Call("connect", "^\\[popup\\]|^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\""));
                 server.Expect("failed wl_authenticityRealm$");
             }
         }

@@ -11,10 +11,23 @@ namespace Fenmeto.Tests
         {
             using ServerRun server = new ServerRun();
             using PhoneAppProcess app = new PhoneAppProcess();
-            app.Call("connect", "^connect onSuccess \\{\"isSuccessful\":true");
+            app.Call("connect", "^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"");
             Assert.Equal("invoke onSuccess {\"isSuccessful\":true,\"result\":5}", app.Call("invoke Calculator add [2,3]", "^invoke "));
             Assert.Equal("invoke onFailure PROCEDURE_ERROR Procedure invocation errorCode. Procedure 'nothing' of adapter 'Calculator' does not exist",
                 app.Call("invoke Calculator nothing [1]", "^invoke "));
+        }
+
+        [Fact]
+        public void ProcedureAsAFreshInstallsFirstRequestRegistersThenRuns()
+        {
+            using ServerRun server = new ServerRun();
+            using PhoneAppProcess app = new PhoneAppProcess();
+            app.Send("invoke Calculator add [1,2]");
+            app.Expect("^invoke onSuccess \\{\"isSuccessful\":true,\"certificate\":");
+            Assert.Equal("invoke onSuccess {\"isSuccessful\":true,\"result\":3}", app.Expect("^invoke "));
+            server.Expect("/clients/instance 200 client ");
+            server.Expect("/query 403 challenges wl_antiXSRFRealm$");
+            server.Expect("/query 200 Calculator.add\\[1,2\\]$");
         }
 
         [Fact]
@@ -22,7 +35,7 @@ namespace Fenmeto.Tests
         {
             using ServerRun server = new ServerRun();
             using PhoneAppProcess app = new PhoneAppProcess();
-            app.Call("connect", "^connect onSuccess \\{\"isSuccessful\":true");
+            app.Call("connect", "^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"");
             app.Send("logActivity started");
             server.Expect("/logactivity 200 activity: started$");
 

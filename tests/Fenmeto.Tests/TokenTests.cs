@@ -9,7 +9,7 @@ namespace Fenmeto.Tests
     [Collection("server")]
     public class TokenTests
     {
-        private const string Connected = "^connect onSuccess \\{\"isSuccessful\":true";
+        private const string Connected = "^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"";
 
         /// <summary>Asks for a code as the web layer does, and answers it.</summary>
         private static string Code(PhoneAppProcess app)
