@@ -59,6 +59,8 @@ namespace PhoneApp
                     OnUiThread(() => Run(line));
                 }
             }
+            // At end of input, what the UI thread already holds runs before the app exits.
+            OnUiThread(() => { });
         }
 
         private static void Run(string line)
