@@ -20,7 +20,7 @@ namespace Fenmeto.Tests
             string clientId = server.Expect(Registered).Split(' ').Last();
             server.Expect("/init 403 challenges wl_antiXSRFRealm$");
             server.Expect("/init 200$");
-            app.Expect("^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"");
+            app.Expect(PhoneAppProcess.Connected);
             Assert.DoesNotContain(app.Printed(), line => line.StartsWith("connect"));
             Assert.DoesNotContain(server.Drain(), line => line.Contains("/init"));
 
@@ -33,7 +33,7 @@ namespace Fenmeto.Tests
             signed = again.Result("WLAuthorizationManagerPlugin.getWlSignedClientId [\"\"]").Split(' ').Last();
             Assert.Equal(clientId, server.Server.CheckSignedClientId(signed));
             // The server checks the signed client id that every request carries.
-            again.Call("connect", "^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"");
+            again.Call("connect", PhoneAppProcess.Connected);
         }
 
         [Fact]

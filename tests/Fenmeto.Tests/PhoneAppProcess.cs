@@ -14,6 +14,9 @@ namespace Fenmeto.Tests
     /// </summary>
     public sealed class PhoneAppProcess : IDisposable
     {
+        /// <summary>Init's answer to connect; a fresh install's registration answer comes before it.</summary>
+        public const string Connected = "^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"";
+
         private readonly Process process;
         private readonly PrintedLines lines = new PrintedLines();
         private readonly StringBuilder log = new StringBuilder();

@@ -6,8 +6,6 @@ namespace Fenmeto.Tests
     [Collection("server")]
     public class RealmTests
     {
-        private const string Connected = "^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"";
-
         [Fact]
         public void NoticeIsShownOnceAcrossRestarts()
         {
@@ -15,14 +13,14 @@ namespace Fenmeto.Tests
             using PhoneAppProcess app = new PhoneAppProcess();
             app.Send("connect");
             Assert.Equal("[message box] Maintenance tonight", app.Expect("^\\[message box\\]"));
-            app.Expect(Connected);
+            app.Expect(PhoneAppProcess.Connected);
             server.Expect("init 200$");
 
             app.Send("connect");
-            Assert.DoesNotContain(app.Until(Connected), line => line.Contains("message box"));
+            Assert.DoesNotContain(app.Until(PhoneAppProcess.Connected), line => line.Contains("message box"));
             using PhoneAppProcess again = app.Restart();
             again.Send("connect");
-            Assert.DoesNotContain(again.Until(Connected), line => line.Contains("message box"));
+            Assert.DoesNotContain(again.Until(PhoneAppProcess.Connected), line => line.Contains("message box"));
             server.Expect("challenges wl_antiXSRFRealm,wl_remoteDisableRealm$");
 
             // Another notice has another id: it is shown.
@@ -55,13 +53,13 @@ namespace Fenmeto.Tests
             using (ServerRun server = new ServerRun("--authenticity"))
             using (PhoneAppProcess app = new PhoneAppProcess())
             {
-                app.Call("connect", Connected);
+                app.Call("connect", PhoneAppProcess.Connected);
                 server.Expect("challenges wl_antiXSRFRealm,wl_authenticityRealm$");
             }
             using (ServerRun server = new ServerRun("--authenticity", "--app-id", "OtherApp"))
             using (PhoneAppProcess app = new PhoneAppProcess())
             {
-                Assert.Equal("[popup] shown: Initialization failed | Application authentication failed | [Close]", app.Call("connect", "^\\[popup\\]|^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\""));
+                Assert.Equal("[popup] shown: Initialization failed | Application authentication failed | [Close]", app.Call("connect", "^\\[popup\\]|" + PhoneAppProcess.Connected));
                 server.Expect("failed wl_authenticityRealm$");
             }
         }
@@ -71,7 +69,7 @@ namespace Fenmeto.Tests
         {
             using ServerRun server = new ServerRun("--device-provisioning");
             using PhoneAppProcess app = new PhoneAppProcess();
-            app.Call("connect", Connected);
+            app.Call("connect", PhoneAppProcess.Connected);
             server.Expect("challenges wl_antiXSRFRealm,wl_deviceNoProvisioningRealm$");
             server.Expect("init 200$");
         }
@@ -83,7 +81,7 @@ namespace Fenmeto.Tests
             foreach (string login in new[] { "login", "login.adapter" })
             {
                 using PhoneAppProcess app = new PhoneAppProcess();
-                app.Call("connect", Connected);
+                app.Call("connect", PhoneAppProcess.Connected);
                 Assert.Equal("[login] login needed: Login required", app.Call("invoke Account whoami", "^\\[login\\]|^invoke"));
                 Assert.Equal("[login] login needed: Login required", app.Call(login + " alice wrong", "^\\[login\\]|^invoke"));
                 Assert.Equal("[login] logged in", app.Call(login + " alice secret", "^\\[login\\]|^invoke"));

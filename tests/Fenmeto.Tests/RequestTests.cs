@@ -11,7 +11,7 @@ namespace Fenmeto.Tests
         {
             using ServerRun server = new ServerRun();
             using PhoneAppProcess app = new PhoneAppProcess();
-            app.Call("connect", "^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"");
+            app.Call("connect", PhoneAppProcess.Connected);
             Assert.Equal("invoke onSuccess {\"isSuccessful\":true,\"result\":5}", app.Call("invoke Calculator add [2,3]", "^invoke "));
             Assert.Equal("invoke onFailure PROCEDURE_ERROR Procedure invocation errorCode. Procedure 'nothing' of adapter 'Calculator' does not exist",
                 app.Call("invoke Calculator nothing [1]", "^invoke "));
@@ -35,7 +35,7 @@ namespace Fenmeto.Tests
         {
             using ServerRun server = new ServerRun();
             using PhoneAppProcess app = new PhoneAppProcess();
-            app.Call("connect", "^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"");
+            app.Call("connect", PhoneAppProcess.Connected);
             app.Send("logActivity started");
             server.Expect("/logactivity 200 activity: started$");
 

@@ -9,7 +9,6 @@ namespace Fenmeto.Tests
     [Collection("server")]
     public class TokenTests
     {
-        private const string Connected = "^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"";
 
         /// <summary>Asks for a code as the web layer does, and answers it.</summary>
         private static string Code(PhoneAppProcess app)
@@ -29,7 +28,7 @@ namespace Fenmeto.Tests
         {
             using ServerRun server = new ServerRun();
             using PhoneAppProcess app = new PhoneAppProcess();
-            app.Call("connect", Connected);
+            app.Call("connect", PhoneAppProcess.Connected);
             string header = app.Result("WLAuthorizationManagerPlugin.invokeTokenRequestWithGrantCode [\"" + Code(app) + "\"]");
             Assert.Matches("^OK Bearer [0-9a-f]{32} [^ .]+\\.[^ .]+\\.[^ .]+$", header);
             Assert.Equal(header, app.Result("WLAuthorizationManagerPlugin.getCachedAuthorizationHeader [\"\"]"));
@@ -46,7 +45,7 @@ namespace Fenmeto.Tests
         {
             using ServerRun server = new ServerRun();
             using PhoneAppProcess app = new PhoneAppProcess();
-            app.Call("connect", Connected);
+            app.Call("connect", PhoneAppProcess.Connected);
             string code = Code(app);
             app.Result("WLAuthorizationManagerPlugin.invokeTokenRequestWithGrantCode [\"" + code + "\"]");
             Assert.StartsWith("ERROR {\"error\":\"invalid_grant\"", app.Result("WLAuthorizationManagerPlugin.invokeTokenRequestWithGrantCode [\"" + code + "\"]"));
@@ -61,7 +60,7 @@ namespace Fenmeto.Tests
         {
             using ServerRun server = new ServerRun();
             using PhoneAppProcess app = new PhoneAppProcess();
-            app.Call("connect", Connected);
+            app.Call("connect", PhoneAppProcess.Connected);
             string header = app.Result("WLAuthorizationManagerPlugin.invokeTokenRequestWithGrantCode [\"" + Code(app) + "\"]");
             app.Result("WLAuthorizationManagerPlugin.setAuthorizationPersistencePolicy [\"NEVER\"]");
             Assert.Equal(header, app.Result("WLAuthorizationManagerPlugin.getCachedAuthorizationHeader [\"\"]"));
