@@ -9,7 +9,6 @@ namespace Fenmeto.Tests
     [Collection("server")]
     public class TokenTests
     {
-
         /// <summary>Asks for a code as the web layer does, and answers it.</summary>
         private static string Code(PhoneAppProcess app)
         {
