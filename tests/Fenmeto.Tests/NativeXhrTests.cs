@@ -52,6 +52,10 @@ namespace Fenmeto.Tests
                 Assert.Equal("gzip", (string)second["headers"]["Content-Encoding"]);
                 Assert.Contains("JSESSIONID=", (string)JObject.Parse((string)second["responseText"])["headers"]["Cookie"]);
                 Assert.Contains("\"name\":\"JSESSIONID\"", app.Result("WLApp.getCookies [\"\"]"));
+
+                // Another host gets none of the app server's cookies.
+                JObject other = Send(app, "http://127.0.0.1:10080/fenmeto/echo", "GET", "{}");
+                Assert.Null(JObject.Parse((string)other["responseText"])["headers"]["Cookie"]);
             }
 
             [Fact]
@@ -63,6 +67,11 @@ namespace Fenmeto.Tests
                 Assert.Equal(500, (int)failed["status"]);
                 Assert.Equal((string)failed["responseText"], (string)failed["wlFailureStatus"]);
                 Assert.Equal("GET", (string)JObject.Parse((string)failed["responseText"])["method"]);
+
+                // No response, a request that cannot be set up, and a POST without a body are answered too.
+                Assert.Equal(0, (int)Send(app, "http://localhost:1/x", "GET", "{}")["status"]);
+                Assert.StartsWith("OK {\"status\":0,", app.Result("WLNativeXHRPlugin.send [\"{\\\"url\\\":\\\"/echo\\\",\\\"method\\\":\\\"GET\\\"}\"]"));
+                Assert.Equal("", (string)JObject.Parse((string)Send(app, "/echo", "POST", "{}", null)["responseText"])["body"]);
             }
         }
     }

@@ -14,7 +14,7 @@ namespace Fenmeto.Tests
     /// </summary>
     public sealed class PhoneAppProcess : IDisposable
     {
-        /// <summary>Init's answer to connect; a fresh install's registration answer comes before it.</summary>
+        /// <summary>Init's answer to connect.</summary>
         public const string Connected = "^connect onSuccess \\{\"isSuccessful\":true,\"applicationVersion\"";
 
         private readonly Process process;

@@ -22,9 +22,8 @@ namespace Fenmeto.Tests
         {
             using ServerRun server = new ServerRun();
             using PhoneAppProcess app = new PhoneAppProcess();
-            app.Send("invoke Calculator add [1,2]");
-            app.Expect("^invoke onSuccess \\{\"isSuccessful\":true,\"certificate\":");
-            Assert.Equal("invoke onSuccess {\"isSuccessful\":true,\"result\":3}", app.Expect("^invoke "));
+            // The caller hears only of the procedure, not of the registration before it.
+            Assert.Equal("invoke onSuccess {\"isSuccessful\":true,\"result\":3}", app.Call("invoke Calculator add [1,2]", "^invoke "));
             server.Expect("/clients/instance 200 client ");
             server.Expect("/query 403 challenges wl_antiXSRFRealm$");
             server.Expect("/query 200 Calculator.add\\[1,2\\]$");

@@ -48,9 +48,8 @@ namespace Fenmeto.Tests
             string code = Code(app);
             app.Result("WLAuthorizationManagerPlugin.invokeTokenRequestWithGrantCode [\"" + code + "\"]");
             Assert.StartsWith("ERROR {\"error\":\"invalid_grant\"", app.Result("WLAuthorizationManagerPlugin.invokeTokenRequestWithGrantCode [\"" + code + "\"]"));
-            // The library follows an error status with a generic failure; the plug-in answers it
-            // on its current callback id, so it is awaited before the next call.
-            app.Expect("^WLAuthorizationManagerPlugin\\d+ ERROR$");
+            // The error status is answered once, with no generic failure after it.
+            Assert.DoesNotContain(app.Printed(), line => line.Contains(" ERROR"));
             Assert.StartsWith("ERROR {\"error\":\"invalid_grant\"", app.Result("WLAuthorizationManagerPlugin.invokeTokenRequestWithGrantCode [\"nevergiven\"]"));
         }
 

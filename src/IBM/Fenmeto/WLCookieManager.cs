@@ -47,12 +47,12 @@ namespace IBM.Fenmeto
       CookieCollection cookieCollection = new CookieCollection();
       if (!String.IsNullOrEmpty(cookieString))
       {
-        // Stored format is name=value pairs joined by ";". A value containing "=" splits into more
-        // than two parts and is skipped.
+        // Stored format is name=value pairs joined by ";". A value may itself contain "=", so
+        // only the first one splits name from value.
         string[] cookies = cookieString.Split(';');
         foreach (string cookie in cookies)
         {
-          string[] name_value = cookie.Split('=');
+          string[] name_value = cookie.Split(new char[] { '=' }, 2);
           if (name_value.Length == 2)
           {
             Cookie temp = new Cookie(name_value[0].Trim(), name_value[1].Trim());

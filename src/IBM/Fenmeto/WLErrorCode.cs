@@ -29,9 +29,8 @@ namespace IBM.Fenmeto
 
 
     /// <summary>
-    /// Nothing shown ever fills this map: the parameterless constructor that fills it is never
-    /// called. So valueOf always creates a new instance, and equality by reference against the
-    /// static fields fails.
+    /// The known codes by name, filled by the parameterless constructor that the static
+    /// constructor calls, so valueOf returns the static field of a known name.
     /// </summary>
     private static Dictionary<string, WLErrorCode> errorCodes = new Dictionary<string, WLErrorCode>();
     private readonly string description;
@@ -48,6 +47,12 @@ namespace IBM.Fenmeto
       errorCodes.Add("APP_VERSION_ACCESS_DENIAL", APP_VERSION_ACCESS_DENIAL);
       errorCodes.Add("APP_VERSION_ACCESS_NOTIFY", APP_VERSION_ACCESS_NOTIFY);
       errorCodes.Add("REQUEST_CANCELED", REQUEST_CANCELED);
+      errorCodes.Add("AUTHORIZATION_FAILURE", AUTHORIZATION_FAILURE);
+    }
+
+    static WLErrorCode()
+    {
+      new WLErrorCode();
     }
 
     private WLErrorCode(string name, string description)

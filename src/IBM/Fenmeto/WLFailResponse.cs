@@ -203,7 +203,7 @@ namespace IBM.Fenmeto
         public override string ToString()
         {
             return base.ToString() + " WLFailResponse [errorMsg=" + errorMsg
-                + ", errorCode=" + errorCode + "]";
+                + ", errorCode=" + errorCode.toString() + "]";
         }
     }
 

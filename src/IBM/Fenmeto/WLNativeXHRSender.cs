@@ -220,7 +220,7 @@ namespace IBM.Fenmeto
                 request.CookieContainer = WLCookieManager.cookieContainer;
 
                 // Cookies are collected for the app URL, not for the request URL, and joined as
-                // "a=1;b=2;" with a trailing semicolon.
+                // "a=1;b=2;" with a trailing semicolon. They are sent only to the app server's host.
                 CookieCollection cookies = WLCookieManager.cookieContainer.GetCookies(new Uri(WLConfig.getWLConfig().getAppURL()));
                 String cookieHeader = "";
                 foreach (Cookie cookie in cookies)
@@ -228,7 +228,7 @@ namespace IBM.Fenmeto
                     String temp = cookieHeader;
                     cookieHeader = temp + cookie.Name + "=" + cookie.Value + ";";
                 }
-                if (cookieHeader.Length > 0)
+                if (cookieHeader.Length > 0 && request.RequestUri.Host.Equals(new Uri(WLConfig.getWLConfig().getAppURL()).Host, StringComparison.OrdinalIgnoreCase))
                 {
                     request.Headers[WLConsts.COOKIE] = cookieHeader;
                     cookieHeader = cookieHeader.Substring(0, cookieHeader.Length - 1);
@@ -251,6 +251,8 @@ namespace IBM.Fenmeto
                 WLUtils.LOG("[NativeXHRSender] sendRequest - message - " + e.Message);
                 WLUtils.LOG("[NativeXHRSender] sendRequest - code - " + e.GetHashCode());
                 WLUtils.LOG("[NativeXHRSender] sendRequest - exception - " + e.StackTrace);
+                // A request that cannot be set up is answered with status 0 and the error message.
+                postListener.onResponse(0, e.Message, e.Message, null, callbackid);
             }
         }
         
@@ -262,7 +264,7 @@ namespace IBM.Fenmeto
                 WLUtils.LOG("[NativeXHRSender] requestCallback");
                 WebRequestInfo tempWebRequestInfo = (WebRequestInfo)asyncResult.AsyncState;
                 HttpWebRequest request = tempWebRequestInfo.request;
-                byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(tempWebRequestInfo.body);
+                byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(tempWebRequestInfo.body ?? "");
                 // This replaces any Content-Type taken from the options, so every non-GET body is
                 // sent as form-encoded UTF-8.
                 request.ContentType = "application/x-www-form-urlencoded; charset=UTF-8";
@@ -279,6 +281,8 @@ namespace IBM.Fenmeto
                 WLUtils.LOG("[NativeXHRSender] requestCallback - message - " + e.Message);
                 WLUtils.LOG("[NativeXHRSender] sendRequest - code - " + e.GetHashCode());
                 WLUtils.LOG("[NativeXHRSender] requestCallback exception - " + e.StackTrace);
+                WebRequestInfo failedWebRequestInfo = (WebRequestInfo)asyncResult.AsyncState;
+                failedWebRequestInfo.postListener.onResponse(0, e.Status.ToString(), e.Status.ToString(), null, failedWebRequestInfo.callbackid);
             }
         }
 
@@ -319,9 +323,10 @@ namespace IBM.Fenmeto
             }
             catch (WebException e) 
             {
-                // A canceled request has no response to read. It is reported as status 0 with
-                // "RequestCanceled" as both description and text, and with null headers.
-                if(! e.Status.ToString().Equals("RequestCanceled"))
+                // A canceled request, or one that got no response (a connect failure, for example),
+                // has no response to read. It is reported as status 0 with the WebException status,
+                // such as "RequestCanceled", as both description and text, and with null headers.
+                if(! e.Status.ToString().Equals("RequestCanceled") && e.Response != null)
                 {
                     int httpStatus = ((HttpWebResponse)e.Response).StatusCode.GetHashCode();
                     
@@ -339,7 +344,7 @@ namespace IBM.Fenmeto
                     responseStream.Close();
 			    }else
                 {
-                    tempWebRequestInfo.postListener.onResponse(0, "RequestCanceled", "RequestCanceled", null, tempWebRequestInfo.callbackid);
+                    tempWebRequestInfo.postListener.onResponse(0, e.Status.ToString(), e.Status.ToString(), null, tempWebRequestInfo.callbackid);
                 }
             }
         }

@@ -112,8 +112,7 @@ namespace IBM.Fenmeto
 			try
 			{
 				// Parsing happens on first use inside the try, but only a reader exception is
-				// caught; getResult itself can throw other parse exceptions and a body without
-				// braces fails in Substring.
+				// caught; a body without braces gives a null result and no errors.
 				if (getResult() != null && getResult()[JSON_KEY_ERROR_MESSAGES] != null)
 				{
 					errors = getResult()[JSON_KEY_ERROR_MESSAGES].Values<String>().ToList();
@@ -133,9 +132,9 @@ namespace IBM.Fenmeto
 		/// <returns>JObject copy of the responseJSON</returns>
 		public JObject getResult()
 		{
-			// The result is cached after the first successful parse; an empty body returns null. A
-			// body without a '{' makes Substring throw because start is -1.
-			if (jsonResult == null && responseText != null && responseText.Length > 0)
+			// The result is cached after the first successful parse; an empty body, or one without
+			// a '{' before its last '}', returns null.
+			if (jsonResult == null && responseText != null && responseText.IndexOf("{") >= 0 && responseText.LastIndexOf("}") > responseText.IndexOf("{"))
 			{
 				int start = responseText.IndexOf("{");
 				int end = responseText.LastIndexOf("}") + 1;
@@ -175,9 +174,10 @@ namespace IBM.Fenmeto
             Boolean successful = false;
 
             try{
-                // The success flag is read from the JSON result, and a reader exception leaves
-                // false. When the flag is absent the Value call gives the default for Boolean.
-                successful = getResult().Value<Boolean>(WLConsts.JSON_KEY_IS_SUCCESSFUL);
+                // The success flag is read from the JSON result, and a reader exception or a body
+                // without JSON leaves false. When the flag is absent the Value call gives the
+                // default for Boolean.
+                successful = getResult() != null && getResult().Value<Boolean>(WLConsts.JSON_KEY_IS_SUCCESSFUL);
             }
             catch (JsonReaderException e)
 			{
@@ -191,10 +191,9 @@ namespace IBM.Fenmeto
         /// </summary>
         public JObject getResult()
 		{
-			if (jsonResult == null)
+			// A null body, or one without a '{' before its last '}', leaves the result null.
+			if (jsonResult == null && responseText != null && responseText.IndexOf("{") >= 0 && responseText.LastIndexOf("}") > responseText.IndexOf("{"))
 			{
-				// Unlike the failure class, there is no check for a null or empty body, so that
-				// case throws here instead of returning null.
 				int iIndex = responseText.IndexOf("{");
 				int lindex = responseText.LastIndexOf("}") + 1;
 				string subString = responseText.Substring(iIndex, lindex - iIndex);

@@ -44,11 +44,8 @@ namespace IBM.Fenmeto
 					WLAuthorizationManager.getInstance().onRegistrationSuccess(response);
 					this.origReqOpts.setResponseListener(lstnr);
 					// The original listener is restored before resending so the resent request
-					// does not report back to this wrapper.
+					// does not report back to this wrapper; the caller is told only of its result.
 					this.origReq.sendRequest(this.origUrl);
-					// The caller is told of the registration response as well as, later, the
-					// resent request's own result.
-					this.lstnr.onSuccess(response);
 				}
 				catch (System.Exception e)
 				{
@@ -244,9 +241,9 @@ namespace IBM.Fenmeto
 				responseText = new StreamReader(stream).ReadToEnd();	// reading response body out of the response object
 				JObject responseJson = WLUtils.parseResponseTextToJSON(responseText); // parse the response body
 
-				// A response counts as success when it is 200 or when its JSON carries an auth
+				// A response counts as success when it is 2xx or when its JSON carries an auth
 				// success entry, whatever its status.
-				if ((int)response.StatusCode == 200 || (responseJson!=null && responseJson[WLConsts.AUTHENTICATION_SUCCESS] != null))
+				if ((int)response.StatusCode / 100 == 2 || (responseJson!=null && responseJson[WLConsts.AUTHENTICATION_SUCCESS] != null))
 				{
 					WLResponse wlResp = new WLResponse(response, this.requestOptions, responseText);
 					// Success realms are handled before custom challenges so waiting handlers are
@@ -259,6 +256,7 @@ namespace IBM.Fenmeto
 				    catch (System.Exception e)
 				    {
 				        requestListener.onFailure(new WLFailResponse(WLErrorCode.UNEXPECTED_ERROR, e.Message, requestOptions));
+				        return;
 				    }
 					
 					// When a custom challenge takes the response, the caller is not told yet; the
@@ -321,10 +319,11 @@ namespace IBM.Fenmeto
 					else
 					{
 						requestListener.onFailure(new WLFailResponse(errorResponse, requestOptions));
+						errorResponse.Close();
+						return;
 					}
 
-					// An unhandled challenge, or a status other than 401 and 403, also gets this
-					// generic failure.
+					// An unhandled challenge gets this generic failure.
 					if (!challengeHandled)
 					{
 						requestListener.onFailure(new WLFailResponse(WLErrorCode.UNEXPECTED_ERROR, e.Message, requestOptions));
@@ -374,6 +373,7 @@ namespace IBM.Fenmeto
 						{
 							WLUtils.LOG("Application will exit, because unexpected challenge handler arrived while using realm " +
 									realm + ". Register the challenge handler using registerChallengeHandler().");
+							requestListener.onFailure(new WLFailResponse(response, requestOptions));
 						}
 						else
 						{
@@ -474,6 +474,7 @@ namespace IBM.Fenmeto
 			if(config.getEnvironment().CompareTo("windowsphone8") == 0)
 			{
 				if ((int)response.getStatus() == 403
+				    && response.getResponseJSON() != null
 				    && response.getResponseJSON()[WLConsts.AUTHENTICATION_FAILURE] == null
 				    && response.getHeaderValue(WLConsts.AUTHENTICATE) != null &&
 				    response.getHeaderValue(WLConsts.AUTHENTICATE).Equals(WLConsts.COMPOSITE_CHALLENGE))
@@ -484,7 +485,7 @@ namespace IBM.Fenmeto
 			}
 			else{
 				if ((int)response.getStatus() == 401
-				    && response.getHeaderValue(WLConsts.AUTHENTICATE).Equals(WLConsts.COMPOSITE_CHALLENGE))
+				    && WLConsts.COMPOSITE_CHALLENGE.Equals(response.getHeaderValue(WLConsts.AUTHENTICATE)))
 				{
 					return true;
 				}
@@ -781,6 +782,11 @@ namespace IBM.Fenmeto
 			} catch (WebException e)
 			{
 				HttpWebResponse errorResponse = (HttpWebResponse)e.Response;
+				if (errorResponse == null)
+				{
+					customResponseListener.onFailure(new WLFailResponse(WLErrorCode.UNEXPECTED_ERROR, e.Message, requestOptions));
+					return;
+				}
 				customResponseListener.onFailure(new WLFailResponse(errorResponse, this.requestOptions));
 				errorResponse.Close();
 			}

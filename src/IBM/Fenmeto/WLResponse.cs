@@ -199,12 +199,11 @@ namespace IBM.Fenmeto
         /// <returns>The value of the header if it exists.</returns>
         public string getHeaderValue(string headerName)
         {
-            // The lookup is exact and case-sensitive against AllKeys; a header sent as
-            // "content-type" is not found under "Content-Type" and yields null. Headers are null
-            // for the status-and-text constructors, so this call needs a response built from an
+            // The lookup ignores case, as the header collection does. Headers are null for the
+            // status-and-text constructors, so this call needs a response built from an
             // HttpWebResponse or given headers.
             String[] headerKeys = headers.AllKeys;
-            bool headerContainsKey = headerKeys.Contains(headerName);
+            bool headerContainsKey = headerKeys.Contains(headerName, StringComparer.OrdinalIgnoreCase);
 
             if (!headerContainsKey)
             {
