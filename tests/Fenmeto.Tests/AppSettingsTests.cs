@@ -67,6 +67,7 @@ namespace Fenmeto.Tests
             Assert.Contains("\"name\":\"b\"", rest);
 
             Assert.Equal("ERROR result:error", app.Result("WLApp.setCookie [\"{\\\"value\\\":\\\"1\\\"}\"]"));
+            Assert.Equal("ERROR result:error", app.Result("WLApp.setCookie [\"{\\\"name\\\":\\\"c\\\",\\\"value\\\":\\\"1\\\",\\\"expires\\\":\\\"not a date\\\"}\"]"));
         }
     }
 }

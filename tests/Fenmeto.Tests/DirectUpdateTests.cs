@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using FenmetoServer;
@@ -73,12 +74,14 @@ namespace Fenmeto.Tests
             app.Expect("^WLDirectUpdatePlugin1 OK .*DOWNLOAD_IN_PROGRESS");
             Assert.Equal("OK {\"operation\":\"finish\",\"status\":\"FAILURE_ALREADY_IN_PROGRESS\"} keep", app.Result(start));
             app.Send("WLDirectUpdatePlugin.stop");
+            // The stopped download still holds the file until it has ended.
+            Assert.Equal("OK {\"operation\":\"finish\",\"status\":\"FAILURE_ALREADY_IN_PROGRESS\"} keep", app.Result(start));
             Assert.Contains("\"status\":\"CANCELLED\"", app.Expect("^WLDirectUpdatePlugin1 OK .*finish"));
             long onDisk = new FileInfo(Stored(app, "assets.zip")).Length;
 
             app.Send(start);
             Assert.Equal("GET /fenmeto/update.zip 206 bytes " + onDisk + "-", server.Expect("206").Substring(0, ("GET /fenmeto/update.zip 206 bytes " + onDisk + "-").Length));
-            Assert.Contains("\"status\":\"SUCCESS\"", app.Expect("^WLDirectUpdatePlugin4 OK .*finish", 30));
+            Assert.Contains("\"status\":\"SUCCESS\"", app.Expect("^WLDirectUpdatePlugin5 OK .*finish", 30));
             Assert.NotNull(Stored(app, "big.js"));
         }
 
@@ -96,9 +99,22 @@ namespace Fenmeto.Tests
             Assert.Contains("\"status\":\"FAILURE_INTEGRITY\"", app.Expect("^WLDirectUpdatePlugin1 OK .*finish"));
             app.Send(start.Replace("changed.zip", "missing.zip"));
             Assert.Contains("\"status\":\"FAILURE_NETWORK_PROBLEM\"", app.Expect("^WLDirectUpdatePlugin2 OK .*finish"));
-            app.Send("WLDirectUpdatePlugin.start [\"abc\",\"1\",\"1\",\"changed.zip\"]");
-            Assert.DoesNotContain(app.Printed(), line => line.StartsWith("WLDirectUpdatePlugin3"));
-            Assert.Contains("A direct update checksum or size is not a number.", app.Log);
+            Assert.Equal("ERROR A direct update checksum or size is not a number.", app.Result("WLDirectUpdatePlugin.start [\"abc\",\"1\",\"1\",\"changed.zip\"]"));
+        }
+
+        [Fact]
+        public void DownloadCutOffFailsAndAllowsANewStart()
+        {
+            string start = Package("update.zip");
+            // A server of its own, so that it can be killed in the middle of the download.
+            using Process server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { typeof(Server).Assembly.Location, "--updates", updates, "--pace", "60000" }, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine();
+            using PhoneAppProcess app = new PhoneAppProcess();
+            app.Send(start);
+            app.Expect("^WLDirectUpdatePlugin1 OK .*DOWNLOAD_IN_PROGRESS");
+            server.Kill();
+            Assert.Contains("\"status\":\"FAILURE_NETWORK_PROBLEM\"", app.Expect("^WLDirectUpdatePlugin1 OK .*finish"));
+            Assert.Equal("OK {\"operation\":\"start\",\"totalSize\":" + start.Split('"')[3] + "} keep", app.Result(start));
         }
     }
 }

@@ -139,8 +139,9 @@ namespace Cordova.Extension.Commands
             try
             {
                 String[] arguments = JsonHelper.Deserialize<String[]>(options);
-                // arguments[0] is the cookie as JSON text. A JsonReaderException gets the same
-                // error result as a cookie without a name or value.
+                // arguments[0] is the cookie as JSON text. A JsonReaderException, or an expires
+                // date that cannot be read, gets the same error result as a cookie without a name
+                // or value.
                 Cookie cookie = jsonToCookie(WLUtils.parseResponseTextToJSON(arguments[0]));
                 if (cookie == null)
                 {
@@ -154,6 +155,10 @@ namespace Cordova.Extension.Commands
                 }
             }
             catch (Newtonsoft.Json.JsonReaderException e)
+            {
+                DispatchCommandResult(new PluginResult(PluginResult.Status.ERROR, RESULT_ERROR), "");
+            }
+            catch (FormatException e)
             {
                 DispatchCommandResult(new PluginResult(PluginResult.Status.ERROR, RESULT_ERROR), "");
             }

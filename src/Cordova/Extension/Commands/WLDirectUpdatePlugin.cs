@@ -38,10 +38,12 @@ namespace Cordova.Extension.Commands
             catch (OverflowException e)
             {
                 IBM.Fenmeto.WLUtils.LOG(messages.getMessage("WLDirectUpdate.OUTOFRANGE_EXCEPTION"), e);
+                DispatchCommandResult(new PluginResult(PluginResult.Status.ERROR, messages.getMessage("WLDirectUpdate.OUTOFRANGE_EXCEPTION")));
             }
             catch (FormatException e)
             {
                 IBM.Fenmeto.WLUtils.LOG(messages.getMessage("WLDirectUpdate.FORMAT_EXCEPTION"), e);
+                DispatchCommandResult(new PluginResult(PluginResult.Status.ERROR, messages.getMessage("WLDirectUpdate.FORMAT_EXCEPTION")));
             }
         }
 

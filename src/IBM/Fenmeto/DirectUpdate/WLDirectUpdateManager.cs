@@ -132,8 +132,20 @@ namespace IBM.Fenmeto.DirectUpdate
             _wClient.OpenReadCompleted += new OpenReadCompletedEventHandler(_wclient_OpenReadCompleted);
 
             // Append mode lets a resumed download continue the partial file; the stream is owned
-            // by WebRequestInfo and closed by the completion handlers.
-            IsolatedStorageFileStream isostreamDestination = new IsolatedStorageFileStream(DOWNLOADED_ZIP_FILE_NAME, FileMode.Append, isoStore);
+            // by WebRequestInfo and closed by the completion handlers. A file that cannot be
+            // opened ends the download.
+            IsolatedStorageFileStream isostreamDestination;
+            try
+            {
+                isostreamDestination = new IsolatedStorageFileStream(DOWNLOADED_ZIP_FILE_NAME, FileMode.Append, isoStore);
+            }
+            catch (IsolatedStorageException ex)
+            {
+                WLUtils.LOG(messages.getMessage("WLDirectUpdate.READING_ZIP_FAILED"), ex);
+                _wClient = null;
+                listener.onFinish(WLDirectUpdateStatus.FAILURE_DOWNLOADING);
+                return;
+            }
             Uri url = new Uri(fileURL);
             //download using this method 
             //once download is complete use _wClient.OpenReadCompleted method call back to save 
@@ -150,7 +162,7 @@ namespace IBM.Fenmeto.DirectUpdate
             }
             // Cancellation completes through _wclient_OpenReadCompleted with Cancelled set, or,
             // once the file is being read, through _bgWorker_RunWorkerCompleted; both close the
-            // file and report CANCELLED.
+            // file and report CANCELLED. Until the worker has ended, a start is refused.
             _wClient.CancelAsync();
             _wClient = null;
         }
@@ -161,7 +173,8 @@ namespace IBM.Fenmeto.DirectUpdate
             if (e.Cancelled)
             {
                 WLUtils.LOG(messages.getMessage("WLDirectUpdate.DOWNLOAD_CANCELLED") + e.Error);
-                _wClient = null;
+                // Only this download's client is cleared; after stop() a new start may own _wClient.
+                if (_wClient == sender) _wClient = null;
                 wReqInfo.WriteDestinationStream.Close();
                 wReqInfo.Listener.onFinish(WLDirectUpdateStatus.CANCELLED);
                 return;
@@ -170,7 +183,7 @@ namespace IBM.Fenmeto.DirectUpdate
             if (e.Error != null)
             {
                 WLUtils.LOG(messages.getMessage("WLDirectUpdate.DOWNLOAD_ERROR"));
-                _wClient = null;
+                if (_wClient == sender) _wClient = null;
                 wReqInfo.WriteDestinationStream.Close();
                 wReqInfo.Listener.onFinish(WLDirectUpdateStatus.FAILURE_NETWORK_PROBLEM);
                 return;
@@ -217,35 +230,43 @@ namespace IBM.Fenmeto.DirectUpdate
 
             }
 
-            // stop() clears _wClient; reading then ends, leaving the bytes so far on disk.
-            while (_wClient != null && (_bytesRead = wReqInfo.ReadSourceStream.Read(scratchBuf, 0, scratchBuf.Length)) != 0)
+            // stop() clears _wClient; reading then ends, leaving the bytes so far on disk. So does a
+            // failed read or write, which leaves the file short.
+            try
             {
-                wReqInfo.WriteDestinationStream.Write(scratchBuf, 0, _bytesRead);
-                recvdBytes += _bytesRead;
-                long recvdBytesLong = recvdBytes;
-                // The percentage counts only this request's bytes against the whole size, so it
-                // understates a resumed download; listeners get absolute byte counts instead. A
-                // zero PackedSz throws DivideByZeroException here.
-                spentTmpPercntage = (int)((recvdBytesLong * 100) / wholeFileSize);
-
-                // Absolute position, e.g. 4096 resumed plus 8192 read reports 12288. Each report
-                // gets its own arguments, since the UI thread reads them after this loop moves on.
-                TaskArguments = new object[3];
-                TaskArguments[0] = recvdBytesLong + wReqInfo.PrevBytesRead;
-                TaskArguments[1] = wholeFileSize;
-                WLDirectUpdateListener listener = wReqInfo.Listener;
-                TaskArguments[2] = listener;
-                if (progressBarUpdateRate == progressBarCount)
+                while (_wClient != null && (_bytesRead = wReqInfo.ReadSourceStream.Read(scratchBuf, 0, scratchBuf.Length)) != 0)
                 {
-                    bgWorker.ReportProgress(spentTmpPercntage, TaskArguments);
-                    progressBarCount = 0;
+                    wReqInfo.WriteDestinationStream.Write(scratchBuf, 0, _bytesRead);
+                    recvdBytes += _bytesRead;
+                    long recvdBytesLong = recvdBytes;
+                    // The percentage counts only this request's bytes against the whole size, so it
+                    // understates a resumed download; listeners get absolute byte counts instead. A
+                    // zero PackedSz throws DivideByZeroException here.
+                    spentTmpPercntage = (int)((recvdBytesLong * 100) / wholeFileSize);
+
+                    // Absolute position, e.g. 4096 resumed plus 8192 read reports 12288. Each report
+                    // gets its own arguments, since the UI thread reads them after this loop moves on.
+                    TaskArguments = new object[3];
+                    TaskArguments[0] = recvdBytesLong + wReqInfo.PrevBytesRead;
+                    TaskArguments[1] = wholeFileSize;
+                    WLDirectUpdateListener listener = wReqInfo.Listener;
+                    TaskArguments[2] = listener;
+                    if (progressBarUpdateRate == progressBarCount)
+                    {
+                        bgWorker.ReportProgress(spentTmpPercntage, TaskArguments);
+                        progressBarCount = 0;
+                    }
+                    progressBarCount = progressBarCount + 1;
+                    // Flushing every chunk keeps the on-disk length accurate for a later resume after
+                    // an interruption.
+                    wReqInfo.WriteDestinationStream.Flush();
+
+
                 }
-                progressBarCount = progressBarCount + 1;
-                // Flushing every chunk keeps the on-disk length accurate for a later resume after
-                // an interruption.
-                wReqInfo.WriteDestinationStream.Flush();
-
-
+            }
+            catch (Exception ex)
+            {
+                WLUtils.LOG(messages.getMessage("WLDirectUpdate.DOWNLOAD_ERROR"), ex);
             }
             wReqInfo.BytesRead = wReqInfo.BytesRead + recvdBytes;
             // final update so that download is notified as done to WLDirectUpdateListener
@@ -332,7 +353,7 @@ namespace IBM.Fenmeto.DirectUpdate
             }
             catch (IsolatedStorageException ex)
             {
-                Debugger.Log(0, null, messages.getMessage("WLDirectUpdate.DELETE_ZIP" + ex.StackTrace));
+                Debugger.Log(0, null, messages.getMessage("WLDirectUpdate.DELETE_ZIP") + ex.StackTrace);
                 WLUtils.LOG(messages.getMessage("WLDirectUpdate.DELETE_ZIP"), ex);
             }
         }
@@ -382,7 +403,8 @@ namespace IBM.Fenmeto.DirectUpdate
 
         private Boolean isDownloaderStarted()
         {
-            if (_wClient != null)
+            // The worker still copying a stopped download also counts as started.
+            if (_wClient != null || bgWorker.IsBusy)
             {
                 return true;
             }
