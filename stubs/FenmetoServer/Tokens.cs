@@ -56,9 +56,8 @@ namespace FenmetoServer
                 ["imf.device"] = new JsonObject { ["id"] = (string)registration["deviceId"], ["platform"] = (string)registration["environment"], ["model"] = (string)registration["deviceModel"] },
                 ["imf.application"] = new JsonObject { ["id"] = (string)registration["applicationId"], ["version"] = (string)registration["applicationVersion"] },
             };
-            // The body is plain Base64 without padding, as the client decodes it.
             string header = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"RS256\",\"typ\":\"JWT\"}"));
-            string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(body.ToJsonString())).TrimEnd('=');
+            string payload = Base64Url(Encoding.UTF8.GetBytes(body.ToJsonString()));
             string signature = Base64Url(authority.SignData(Encoding.ASCII.GetBytes(header + "." + payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
             return Json(200, new JsonObject { ["access_token"] = NewId(), ["id_token"] = header + "." + payload + "." + signature }, "tokens for " + clientId);
         }

@@ -15,8 +15,8 @@ namespace Fenmeto.Tests
             using ServerRun server = new ServerRun();
             using PhoneAppProcess app = new PhoneAppProcess();
             app.Send("connect");
-            // Dropped: the first connect is pending.
-            app.Send("connect");
+            // Refused: the first connect is pending.
+            app.Call("connect", "^connect onFailure UNEXPECTED_ERROR A connect is already in progress\\.$");
             string clientId = server.Expect(Registered).Split(' ').Last();
             server.Expect("/init 403 challenges wl_antiXSRFRealm$");
             server.Expect("/init 200$");
@@ -58,6 +58,9 @@ namespace Fenmeto.Tests
         {
             using PhoneAppProcess app = new PhoneAppProcess();
             app.Call("connect", "^connect onFailure ");
+            Assert.StartsWith("ERROR ", app.Result("WLAuthorizationManagerPlugin.getClientInstanceIdHeader [\"\"]"));
+            // Each failure is told once.
+            Assert.DoesNotContain(app.Printed(), line => line.StartsWith("connect") || line.StartsWith("WLAuthorizationManagerPlugin"));
         }
     }
 }

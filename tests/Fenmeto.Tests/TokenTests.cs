@@ -25,16 +25,19 @@ namespace Fenmeto.Tests
         [Fact]
         public void CodeIsTradedForTokensWhoseIdentitiesOutliveRestart()
         {
-            using ServerRun server = new ServerRun();
+            // The user's "???" puts '_' into the id token's base64url body.
+            using ServerRun server = new ServerRun("--user", "???:pw");
             using PhoneAppProcess app = new PhoneAppProcess();
             app.Call("connect", PhoneAppProcess.Connected);
+            app.Call("invoke Account whoami", "^\\[login\\]");
+            app.Call("login ??? pw", "^invoke onSuccess");
             string header = app.Result("WLAuthorizationManagerPlugin.invokeTokenRequestWithGrantCode [\"" + Code(app) + "\"]");
             Assert.Matches("^OK Bearer [0-9a-f]{32} [^ .]+\\.[^ .]+\\.[^ .]+$", header);
             Assert.Equal(header, app.Result("WLAuthorizationManagerPlugin.getCachedAuthorizationHeader [\"\"]"));
 
             using PhoneAppProcess again = app.Restart();
             Assert.Equal(header, again.Result("WLAuthorizationManagerPlugin.getCachedAuthorizationHeader [\"\"]"));
-            Assert.Equal("OK {\"id\":\"anonymous\",\"displayName\":\"anonymous\"}", again.Result("WLAuthorizationManagerPlugin.getUserIdentity [\"\"]"));
+            Assert.Equal("OK {\"id\":\"???\",\"displayName\":\"???\"}", again.Result("WLAuthorizationManagerPlugin.getUserIdentity [\"\"]"));
             Assert.Matches("^OK \\{\"id\":\"[^\"]+\",\"platform\":\"windowsphone8\",\"model\":\"Phone8\"\\}$", again.Result("WLAuthorizationManagerPlugin.getDeviceIdentity [\"\"]"));
             Assert.Equal("OK {\"id\":\"FenmetoSample\",\"version\":\"1.0\"}", again.Result("WLAuthorizationManagerPlugin.getAppIdentity [\"\"]"));
         }

@@ -25,26 +25,26 @@ namespace IBM.Fenmeto
         }
       });
 
+      // Cleared before the listener runs, so a connect started from inside onSuccess is sent, and
+      // a listener that throws leaves no connect in progress.
+      WLClient.getInstance().connectInProgress = false;
+
       WLResponseListener responseListener = response.getOptions().getResponseListener();
       if(responseListener!=null)
       {
         responseListener.onSuccess(response);
       }
-
-      // Cleared after the listener runs, so a connect started from inside onSuccess is dropped as
-      // in progress.
-      WLClient.getInstance().connectInProgress = false;
     }
 
     public void onFailure(WLFailResponse response)
     {
+      WLClient.getInstance().connectInProgress = false;
+
       WLResponseListener responseListener = response.getOptions().getResponseListener();
       if(responseListener!=null)
       {
         responseListener.onFailure(response);
       }
-
-      WLClient.getInstance().connectInProgress = false;
     }
   }
 }

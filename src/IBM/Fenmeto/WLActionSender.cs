@@ -197,7 +197,8 @@ namespace IBM.Fenmeto
             bool delivered = false;
 
             // deliver seach WLAction to listeners that have the same tag
-            foreach (WLActionReceiverInternal wlActionReceiverInternal in wlActionReceiversArray)
+            // A copy is walked, so a receiver may add or remove receivers while it is called.
+            foreach (WLActionReceiverInternal wlActionReceiverInternal in wlActionReceiversArray.ToList())
             {
                 // Every matching receiver gets the action, not only the first.
                 if (shouldDeliverAction(wlActionReceiverInternal, wlAction))

@@ -75,26 +75,24 @@ namespace IBM.Fenmeto
                 this.lstnr = listener;
             }
             /// <summary>
-            /// A failure in onRegistrationSuccess or in the caller's own onSuccess is turned into
-            /// an AUTHORIZATION_FAILURE. That failure then reaches the caller through onFailure.
+            /// A failure in onRegistrationSuccess is turned into an AUTHORIZATION_FAILURE. That
+            /// failure then reaches the caller through onFailure, instead of onSuccess.
             /// </summary>
             public void onSuccess(WLResponse response){
                 try{
                     this.parent.onRegistrationSuccess(response);
-                    this.lstnr.onSuccess(response);
                 } catch(Exception e) {
                     this.onFailure(new WLFailResponse(WLErrorCode.AUTHORIZATION_FAILURE, e.Message, null));
+                    return;
                    }
+                this.lstnr.onSuccess(response);
             }
 
             /// <summary>
-            /// onRegistrationFailure already calls lstnr.onFailure, so every registration failure
-            /// reaches the caller twice: once with the generic description and once with the actual
-            /// response.
+            /// The caller is told once, with the actual response.
             /// </summary>
             public void onFailure(WLFailResponse response)
             {
-                this.parent.onRegistrationFailure(this.lstnr);
                 this.lstnr.onFailure(response);
             }  
         }
@@ -267,8 +265,7 @@ namespace IBM.Fenmeto
         }
 
         /// <summary>
-        /// If building or sending the request throws, the exception is only logged and the listener
-        /// is never called.
+        /// If building or sending the request throws, the listener gets an AUTHORIZATION_FAILURE.
         /// </summary>
         public void invokeInstanceRegistrationRequest(WLResponseListener listener)
         {
@@ -281,6 +278,7 @@ namespace IBM.Fenmeto
             catch (Exception e)
             {
                 WLUtils.LOG("invokeInstanceRegistrationRequest Exception " + e.StackTrace);
+                listener.onFailure(new WLFailResponse(WLErrorCode.AUTHORIZATION_FAILURE, e.Message, null));
             }
         }
 
@@ -330,8 +328,7 @@ namespace IBM.Fenmeto
             String responseText = response.getResponseText();
             Newtonsoft.Json.Linq.JObject responseJSON = WLUtils.parseResponseTextToJSON(responseText);
 
-            // Without a certificate in the response, nothing is stored and the caller still
-            // receives onSuccess.
+            // Without a certificate in the response, nothing is stored and the registration fails.
             if (responseJSON.GetValue(JSON_CERTIFICATE_KEY) != null)
             {
                 String certString = responseJSON.GetValue(JSON_CERTIFICATE_KEY).ToString();
@@ -346,6 +343,7 @@ namespace IBM.Fenmeto
             else
             {
                 WLUtils.LOG("onRegistrationFailure Exception ");
+                throw new FenmetoException("The registration response holds no certificate");
             }
         }
 
@@ -396,6 +394,7 @@ namespace IBM.Fenmeto
 
             } catch (Exception e) {
                 WLUtils.LOG("invokeTokenRequest Exception " + e.StackTrace);
+                listener.onFailure(new WLFailResponse(WLErrorCode.AUTHORIZATION_FAILURE, e.Message, null));
             }
         }
         private void onTokenSuccess(WLResponse response)
@@ -533,7 +532,8 @@ namespace IBM.Fenmeto
                         
                         tmp[1] = tmp[1] + "=";
                     }
-                    byte[] idTokenBytes = Convert.FromBase64String(id_token_array[1]);
+                    // The body is base64url: '-' and '_' stand for '+' and '/'.
+                    byte[] idTokenBytes = Convert.FromBase64String(id_token_array[1].Replace('-', '+').Replace('_', '/'));
 
                     String idTokenString = System.Text.Encoding.UTF8.GetString(idTokenBytes, 0, idTokenBytes.Length);
 

@@ -155,7 +155,7 @@ namespace IBM.Fenmeto
 
     /// <summary>
     /// Only one connect may run at a time; a second call while one is pending is logged and
-    /// dropped, and its listener is never called.
+    /// its listener gets a failure.
     /// </summary>
     public void connect(WLResponseListener responseListener, WLRequestOptions requestOptions)
     {
@@ -170,15 +170,18 @@ namespace IBM.Fenmeto
       {
         if (connectInProgress)
         {
-              // The exception is thrown and caught at once, so the caller sees no error; only the
-              // log line remains.
+              // The exception is thrown and caught at once; the caller gets it as a failure.
               try
               {
                 throw new FenmetoException(this.msg.getMessage("WLCLient.CONNECT_IN_PROGRESS_ERROR"));
               }
-              catch (FenmetoException)
+              catch (FenmetoException e)
               {
                 WLUtils.LOG("Connection is in progress");
+                if (responseListener != null)
+                {
+                  responseListener.onFailure(new WLFailResponse(WLErrorCode.UNEXPECTED_ERROR, e.Message, requestOptions));
+                }
               }
         }
         else

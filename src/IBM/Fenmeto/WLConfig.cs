@@ -438,6 +438,7 @@ namespace IBM.Fenmeto
                 else
                 {
                     wlPreferences[prefName] = prefValue;
+                    wlPreferences.Save();
                 }
                 
             }

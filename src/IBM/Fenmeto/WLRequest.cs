@@ -57,7 +57,7 @@ namespace IBM.Fenmeto
 			}
 			public void onFailure(WLFailResponse response)
 			{
-				WLAuthorizationManager.getInstance().onRegistrationFailure(lstnr);
+				// The caller is told once, with the actual response.
 				this.lstnr.onFailure(response);
 			}
 		}
