@@ -35,8 +35,10 @@ namespace IBM.Fenmeto
 					throw new FenmetoException(msg.getMessage("Properties.WLCLIENT_ERROR"));
 				}
 
-				fileStream = new StreamReader(val.Stream);
-				loadProperties();
+				using (fileStream = new StreamReader(val.Stream))
+				{
+					loadProperties();
+				}
 
 			} catch (Exception e) {
 				throw new FenmetoException(msg.getMessage("Properties.WLCLIENT_ERROR"), e);

@@ -57,9 +57,9 @@ namespace IBM.Fenmeto
 
             // Set up the title content.
             var panelTitle = new StackPanel { Orientation = Orientation.Vertical};
-            // Indexing the application resources returns the shared brush, so setting Opacity here
-            // also changes every other user of PhoneBackgroundBrush.
-            Brush background = (Brush)Application.Current.Resources["PhoneBackgroundBrush"];
+            // A brush of the theme's background color, so that its Opacity is not set on the shared
+            // PhoneBackgroundBrush that other elements use.
+            Brush background = new SolidColorBrush(((SolidColorBrush)Application.Current.Resources["PhoneBackgroundBrush"]).Color);
             background.Opacity = 0.85;
             panelTitle.Background = background;
             panelTitle.Width  = rootWidth;      
@@ -109,8 +109,9 @@ namespace IBM.Fenmeto
             panelMain.Children.Add(panelMessage);
             panelMain.Children.Add(panelButtonWrapper);
             // The transparent panel at the bottom fills the screen height left below the dialog
-            // content.
-            panelScreenWrapper.Height = rootHeight - panelMain.ActualHeight;
+            // content, measured before it is laid out.
+            panelMain.Measure(new Size(rootWidth, rootHeight));
+            panelScreenWrapper.Height = rootHeight - panelMain.DesiredSize.Height;
             panelMain.Children.Add(panelScreenWrapper);
             // Show the Popup.          
             popup.Child = null;
@@ -131,10 +132,12 @@ namespace IBM.Fenmeto
             // and to have it take all of the space giving by the parent panel (attribute to parent panel HorizontalAlignment = Stretch}
             // so we just set a height to be slighlty higher than the parent panel and we'll see.. 
             svMessage.MaxHeight = MAX_MSG_HEIGHT + 100;
-            // Layout is forced after the popup is opened so that RenderSize holds the measured
-            // message height. The vertical scrollbar is enabled only when that height exceeds 500.
+            // Layout is forced after the popup is opened. The text is measured without a height
+            // limit, since the panel is capped at 500; the vertical scrollbar is enabled only when
+            // the text is higher than that.
             panelMessage.UpdateLayout();
-            svMessage.VerticalScrollBarVisibility = panelMessage.RenderSize.Height > MAX_MSG_HEIGHT ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
+            txtMessage.Measure(new Size(rootWidth, double.PositiveInfinity));
+            svMessage.VerticalScrollBarVisibility = txtMessage.DesiredSize.Height > MAX_MSG_HEIGHT ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
         }
 
         ///<summary>

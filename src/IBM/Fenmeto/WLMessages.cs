@@ -39,9 +39,8 @@ namespace IBM.Fenmeto
                 if (!string.IsNullOrWhiteSpace(entry) && !entry.StartsWith(WLConsts.HASH))
                 {
 
-                    // Splits on every '=', so a value containing '=' keeps only the text before
-                    // its first '='. For "a=b=c" the stored value is "b".
-                    String[] keyValue = entry.Split('=');
+                    // Splits on the first '=' only, so for "a=b=c" the stored value is "b=c".
+                    String[] keyValue = entry.Split(new char[] { '=' }, 2);
                     if (keyValue.Length >= 2)
                     {
                         // Add throws on a repeated key, so a duplicate entry in the properties
@@ -58,11 +57,14 @@ namespace IBM.Fenmeto
         /// <returns>Singleton instance of WLMessages</returns>
         internal static WLMessages getInstance()
         {
-            // The check and assignment are not locked, so two threads entering together can each
-            // build an instance and each add the same keys to the shared dictionary.
-            if (instance == null)
+            // Locked, so two threads entering together do not each build an instance and add the
+            // same keys to the shared dictionary.
+            lock (messages)
             {
-                instance = new WLMessages();
+                if (instance == null)
+                {
+                    instance = new WLMessages();
+                }
             }
             return instance;
         }
@@ -114,7 +116,8 @@ namespace IBM.Fenmeto
                     Key = Key + "_" + fileSuffix;
                 }
                 ResourceManager rm = new ResourceManager(Key, Assembly.GetExecutingAssembly());
-                return rm.GetString(key);
+                // A resource set without the key counts as missing, so the next language is tried.
+                return rm.GetString(key) ?? throw new MissingManifestResourceException(key);
             }
             catch (MissingManifestResourceException mmre)
             {
