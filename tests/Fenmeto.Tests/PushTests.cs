@@ -68,6 +68,12 @@ namespace Fenmeto.Tests
             Assert.Equal("[push] notification {\"Text1\":\"Hello\"}", app.Call("push.toast {\"wp:Text1\":\"Hello\"}", "^\\[push\\]"));
             Assert.Equal("[push] a1 received {\"alias\":\"a1\",\"text\":\"news\"}", app.Call("push.raw {\"alias\":\"a1\",\"text\":\"news\"}", "^\\[push\\]"));
             Assert.Equal("[push] notification {\"text\":\"hi\"}", app.Call("push.raw {\"text\":\"hi\"}", "^\\[push\\]"));
+
+            // An alias never registered, an empty toast, and quotes or the prefix in a value.
+            Assert.Equal("[push] notification {\"alias\":\"zz\"}", app.Call("push.raw {\"alias\":\"zz\"}", "^\\[push\\]"));
+            Assert.Equal("[push] notification {\"alias\":\"zz\"}", app.Call("push.toast {\"alias\":\"zz\"}", "^\\[push\\]"));
+            Assert.Equal("[push] notification {}", app.Call("push.toast {}", "^\\[push\\]"));
+            Assert.Equal("[push] notification {\"Text1\":\"say \\\"hi\\\" at wp:home\"}", app.Call("push.toast {\"wp:Text1\":\"say \\\"hi\\\" at wp:home\"}", "^\\[push\\]"));
         }
 
         [Fact]

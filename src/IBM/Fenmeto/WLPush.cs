@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace IBM.Fenmeto
@@ -138,13 +139,16 @@ namespace IBM.Fenmeto
         }
 
         /// <summary>
-        /// Removing the other aliases first keeps one entry per adapter and event source. The alias
-        /// itself is added without a duplicate check, so the list can hold it twice.
+        /// Removing the other aliases first keeps one entry per adapter and event source. An alias
+        /// already listed is not added twice.
         /// </summary>
         internal void addSubscribedEventSource(string alias)
         {
             removeOldSubscribedAliases(alias);
-            subscribedEventSources.Add(alias);
+            if (!subscribedEventSources.Contains(alias))
+            {
+                subscribedEventSources.Add(alias);
+            }
         }
 
         internal void addSubscribedTag(string tagName)
@@ -305,9 +309,9 @@ namespace IBM.Fenmeto
             StringBuilder sb = new StringBuilder("{");
             foreach (string key in subParameters.Keys)
             {
-                // Keys and values are inserted without JSON escaping. For example, {a:"1", b:"2"}
-                // becomes {"a":"1","b":"2"} after the trailing comma is removed.
-                sb.Append("\"").Append(key).Append("\":\"").Append(subParameters[key]).Append("\"").Append(",");
+                // Keys and values are written as JSON strings. For example, {a:"1", b:"2"} becomes
+                // {"a":"1","b":"2"} after the trailing comma is removed.
+                sb.Append(JsonConvert.ToString(key)).Append(":").Append(JsonConvert.ToString(subParameters[key])).Append(",");
             }
             if (subParameters.Count > 0) {
                 sb.Remove(sb.Length - 1, 1);
@@ -450,11 +454,14 @@ namespace IBM.Fenmeto
                 // Cannot check if it is already registered or not.
                 // +=handler would result in calling handler for each += even if it was done with
                 // exactly the same handler since last event removal
+                // Each handler is removed before it is added, so repeated calls leave it added once.
+                pushChannel.ChannelUriUpdated -= new EventHandler<NotificationChannelUriEventArgs>(PushChannel_ChannelUriUpdated);
                 pushChannel.ChannelUriUpdated += new EventHandler<NotificationChannelUriEventArgs>(PushChannel_ChannelUriUpdated);
-                // Each call adds the handlers again, so after repeated calls one notification
-                // reaches each handler several times.
+                pushChannel.ErrorOccurred -= new EventHandler<NotificationChannelErrorEventArgs>(PushChannel_ErrorOccurred);
                 pushChannel.ErrorOccurred += new EventHandler<NotificationChannelErrorEventArgs>(PushChannel_ErrorOccurred);
+                pushChannel.ShellToastNotificationReceived -= new EventHandler<NotificationEventArgs>(PushChannel_ShellToastNotificationReceived);
                 pushChannel.ShellToastNotificationReceived += new EventHandler<NotificationEventArgs>(PushChannel_ShellToastNotificationReceived);
+                pushChannel.HttpNotificationReceived -= new EventHandler<HttpNotificationEventArgs>(PushChannel_HttpNotificationReceived);
                 pushChannel.HttpNotificationReceived += new EventHandler<HttpNotificationEventArgs>(PushChannel_HttpNotificationReceived);
             }
 
@@ -509,9 +516,11 @@ namespace IBM.Fenmeto
                 else
                 {
                     tokenUpdatedOnServer = true;
-                    // This throws a NullReferenceException if no onReadyToSubscribeListener was
-                    // set, whereas UpdateTokenListener checks for null.
-                    onReadyToSubscribeListener.onReadyToSubscribe();
+                    // As in UpdateTokenListener, an app that set no listener is not told.
+                    if (onReadyToSubscribeListener != null)
+                    {
+                        onReadyToSubscribeListener.onReadyToSubscribe();
+                    }
                 }
             }
 
@@ -534,12 +543,13 @@ namespace IBM.Fenmeto
             }
 
             JObject json = WLUtils.parseResponseTextToJSON(toast);
-            string alias = (string)json[WLConsts.ALIAS_FIELD];
+            // A body that is not JSON has no alias.
+            string alias = json == null ? null : (string)json[WLConsts.ALIAS_FIELD];
 
-            if (alias != null) 
+            // An alias that was never registered goes to the notification listener, as a
+            // notification without an alias does.
+            if (alias != null && registeredEventSources != null && registeredEventSources.ContainsKey(alias)) 
             {
-                // An alias in the payload that was never registered throws KeyNotFoundException,
-                // and so does one arriving while the map is still null.
                 registeredEventSources[alias].eventSourceListener.onReceive("", toast);
             }
             else
@@ -600,7 +610,10 @@ namespace IBM.Fenmeto
             else 
             {
                 tokenUpdatedOnServer = true;
-                onReadyToSubscribeListener.onReadyToSubscribe();
+                if (onReadyToSubscribeListener != null)
+                {
+                    onReadyToSubscribeListener.onReadyToSubscribe();
+                }
             }
 
             // cleanup
@@ -619,21 +632,18 @@ namespace IBM.Fenmeto
             {
                 string value;
                 e.Collection.TryGetValue(key, out value);
-                toast += "\"" + key + "\": \"" + value + "\"," ;
+                // Strips the namespace prefix from the toast keys, not the values, so that fields
+                // such as the alias can be looked up by their plain names. Both are JSON strings.
+                toast += JsonConvert.ToString(key.Replace("wp:", "")) + ": " + JsonConvert.ToString(value) + "," ;
             }
-            // With an empty collection this drops the opening brace instead of a comma, which
-            // leaves just "}". Values are not escaped.
-            toast = toast.Substring(0, toast.Length - 1);
+            // Drops the trailing comma, if there is one.
+            toast = toast.TrimEnd(',');
             toast += "}";
-
-            // Strips the namespace prefix from the toast keys so that fields such as the alias can
-            // be looked up by their plain names.
-            toast = toast.Replace("wp:", "");
 
             JObject json = WLUtils.parseResponseTextToJSON(toast);
             string alias = (string)json[WLConsts.ALIAS_FIELD];
 
-            if (alias != null) 
+            if (alias != null && registeredEventSources != null && registeredEventSources.ContainsKey(alias)) 
             {
                 registeredEventSources[alias].eventSourceListener.onReceive("", toast);
             }
@@ -752,9 +762,6 @@ namespace IBM.Fenmeto
             public override void onSuccess(WLResponse response)
             {
                 bool isSuccessful = true;
-                // The alias is removed locally before isSuccessful is checked, so a reported
-                // failure still leaves it unsubscribed on the client.
-                WLClient.getInstance().getPush().removeSubscribedEventSource(alias);
                 JObject json = response.getResponseJSON();
                 if (json != null) 
                 {
@@ -766,6 +773,8 @@ namespace IBM.Fenmeto
                     this.onFailure(new WLFailResponse(response));
                     return;
                 }
+                // Removed locally only once the server has unsubscribed it.
+                WLClient.getInstance().getPush().removeSubscribedEventSource(alias);
                 base.onSuccess(response);
             }
         }
@@ -782,7 +791,6 @@ namespace IBM.Fenmeto
             public override void onSuccess(WLResponse response)
             {
                 bool isSuccessful = true;
-                WLClient.getInstance().getPush().removeSubscribedTag(tag);
                 JObject json = response.getResponseJSON();
                 if (json != null)
                 {
@@ -794,6 +802,7 @@ namespace IBM.Fenmeto
                     this.onFailure(new WLFailResponse(response));
                     return;
                 }
+                WLClient.getInstance().getPush().removeSubscribedTag(tag);
                 base.onSuccess(response);
             }
         }
