@@ -221,14 +221,15 @@ namespace IBM.Fenmeto
 
                 // Cookies are collected for the app URL, not for the request URL, and joined as
                 // "a=1;b=2;" with a trailing semicolon. They are sent only to the app server's host.
-                CookieCollection cookies = WLCookieManager.cookieContainer.GetCookies(new Uri(WLConfig.getWLConfig().getAppURL()));
+                Uri appUri = new Uri(WLConfig.getWLConfig().getAppURL());
+                CookieCollection cookies = WLCookieManager.cookieContainer.GetCookies(appUri);
                 String cookieHeader = "";
                 foreach (Cookie cookie in cookies)
                 {
                     String temp = cookieHeader;
                     cookieHeader = temp + cookie.Name + "=" + cookie.Value + ";";
                 }
-                if (cookieHeader.Length > 0 && request.RequestUri.Host.Equals(new Uri(WLConfig.getWLConfig().getAppURL()).Host, StringComparison.OrdinalIgnoreCase))
+                if (cookieHeader.Length > 0 && request.RequestUri.Host.Equals(appUri.Host, StringComparison.OrdinalIgnoreCase))
                 {
                     request.Headers[WLConsts.COOKIE] = cookieHeader;
                     cookieHeader = cookieHeader.Substring(0, cookieHeader.Length - 1);
