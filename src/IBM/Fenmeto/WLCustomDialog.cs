@@ -31,23 +31,21 @@ namespace IBM.Fenmeto
         /// The url is stored before the UI work is queued, so button_Click can read it later.
         /// Calling this again before a click replaces both the url and the popup content.
         /// </summary>
-        public void showDialog(string title, string msg, string url, string[] buttons)
+        public void showDialog(string msg, string title, string url, string[] buttons)
         {
             updateUrl = url;
             //execute the dialog creation on the UI thread.
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
-                show(title, msg, buttons);
+                show(msg, title, buttons);
             });
         }
 
         ///<summary>
         /// build and show the popup.
         ///</summary>
-        private void show(string title, string msg, string[] buttons)
+        private void show(string msg, string title, string[] buttons)
         {
-            string[] strs = new string[] { title, msg };
-
             // Determine the desired size of the popup.
             double rootWidth = Application.Current.Host.Content.ActualWidth;
             double rootHeight = Application.Current.Host.Content.ActualHeight;           
@@ -63,13 +61,13 @@ namespace IBM.Fenmeto
             background.Opacity = 0.85;
             panelTitle.Background = background;
             panelTitle.Width  = rootWidth;      
-            panelTitle.Children.Add(addTextBlock(strs[1], true));
+            panelTitle.Children.Add(addTextBlock(title, true));
 
             // Set up the message content.
             var panelMessage = new StackPanel();
             ScrollViewer svMessage = new ScrollViewer();
             svMessage.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
-            TextBlock txtMessage = addTextBlock(strs[0], false);
+            TextBlock txtMessage = addTextBlock(msg, false);
             svMessage.Content = txtMessage;
             // This caps the message panel at 500. The scroll viewer inside it gets a higher cap
             // later, so it can fill the panel completely.
@@ -97,7 +95,6 @@ namespace IBM.Fenmeto
                 var btnCustom = new CustomDialogButton(i, btnLabel[0]);
                 btnCustom.Click += new RoutedEventHandler(button_Click);
                 panelButton.Children.Add(btnCustom);
-                double w = btnCustom.ActualWidth;       
             }
             // size of the floating gap
             var panelScreenWrapper = new StackPanel();
