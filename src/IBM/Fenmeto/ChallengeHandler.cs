@@ -131,7 +131,7 @@ namespace IBM.Fenmeto
                 /*
                 * Create an HttpWebRequest to handle the authentication.
                 */
-                HttpWebRequest authRequest = (HttpWebRequest)WebRequest.CreateHttp(fullUrl);
+                HttpWebRequest authRequest = WebRequest.CreateHttp(fullUrl);
 
                 authRequest.CookieContainer = WLCookieManager.cookieContainer;
                 // Cookies are read for the app URL, not for fullUrl, so an absolute URL on another

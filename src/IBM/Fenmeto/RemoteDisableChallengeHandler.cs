@@ -27,7 +27,7 @@ namespace IBM.Fenmeto
       try
       {
         // Missing fields come back null rather than throwing.
-        string message = (string)challenge.Value<string>(WLConsts.PROTOCOL_MESSAGE);
+        string message = challenge.Value<string>(WLConsts.PROTOCOL_MESSAGE);
         string messageId = challenge.Value<string>(WLConsts.PROTOCOL_MESSAGE_ID);
         string messageType = challenge.Value<string>(WLConsts.PROTOCOL_MESSAGE_TYPE);
 

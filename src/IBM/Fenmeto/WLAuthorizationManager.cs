@@ -294,7 +294,7 @@ namespace IBM.Fenmeto
             try
             {
                 csr.Add(JSON_DEVICE_ID_KEY, WLDeviceAuthManager.getInstance().getDeviceUUID());
-                csr.Add(JSON_OS_KEY, Environment.OSVersion.ToString() ?? "");
+                csr.Add(JSON_OS_KEY, Environment.OSVersion.ToString());
                 csr.Add(JSON_MODEL_KEY, Microsoft.Phone.Info.DeviceStatus.DeviceName);
 
                 csr.Add(JSON_APPLICATION_ID_KEY, WLConfig.getWLConfig().getAppId());

@@ -63,7 +63,7 @@ namespace IBM.Fenmeto
             String instanceId;
             try
             {
-                instanceId = (string) challenge.Value<String>(WLConsts.WL_INSTANCE_ID);
+                instanceId = challenge.Value<String>(WLConsts.WL_INSTANCE_ID);
                 WLUtils.LOG(instanceId);
             }
             catch (JsonReaderException)
@@ -137,8 +137,8 @@ namespace IBM.Fenmeto
         {
             try
             {
-                String instanceId = (string) challenge.Value<String>(WLConsts.WL_INSTANCE_ID);
-                String challengeData = (string) challenge.Value<String>("WL-Challenge-Data");
+                String instanceId = challenge.Value<String>(WLConsts.WL_INSTANCE_ID);
+                String challengeData = challenge.Value<String>("WL-Challenge-Data");
                 // Keeps only the text before the first '+'. If the data has no '+', IndexOf
                 // returns -1 and Substring throws ArgumentOutOfRangeException, which the
                 // JsonReaderException catch does not handle.

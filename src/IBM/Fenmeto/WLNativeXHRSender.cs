@@ -181,7 +181,7 @@ namespace IBM.Fenmeto
                         // line still reports it as set.
                         if (!value.ToString().Equals(""))
                         {
-                            request.Headers[(string)key] = value.ToString();
+                            request.Headers[key] = value.ToString();
                         }
                         WLUtils.LOG("[NativeXHRSender] sendRequest - " + key + " header set");
                     }

@@ -614,7 +614,7 @@ namespace IBM.Fenmeto
 			keyvaluepair.Add(new NameValuePair(WLConsts.AJAX_REQUEST, WLConsts.TRUE));
 			
 			// The random value from 0 to 999999 makes each body differ between sends.
-			keyvaluepair.Add(new NameValuePair("x", new System.Random().Next(0, 1000000).ToString()??""));
+			keyvaluepair.Add(new NameValuePair("x", new System.Random().Next(0, 1000000).ToString()));
 			
 			String bodyContextString = WLUtils.UrlEncode(keyvaluepair);
 			return bodyContextString;

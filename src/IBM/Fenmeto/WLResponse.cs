@@ -242,7 +242,7 @@ namespace IBM.Fenmeto
             }
             catch (Exception e)
             {
-                WLUtils.LOG("Response from IBM MobileFirst Platform server failed because could not read JSON from response with text " + subString + " . Error is " + @e.Message);
+                WLUtils.LOG("Response from IBM MobileFirst Platform server failed because could not read JSON from response with text " + subString + " . Error is " + e.Message);
                 this.responseJSON = null;
             }
         }

@@ -29,7 +29,7 @@ namespace Cordova.Extension.Commands
             string[] arr = JsonHelper.Deserialize<string[]>(args);
             string receiverId = arr[0];
             // A null tag registers an untagged receiver, which gets only untagged actions.
-            string tag = (string)arr[1] == null ? null : (string)arr[1];
+            string tag = arr[1];
 
             // Remove existing receiver with the same receiverId 
             removeActionReceiverIfExists(receiverId);
@@ -81,10 +81,10 @@ namespace Cordova.Extension.Commands
 
             // arr[0] is the action name, arr[1] optional JSON text for the data, and arr[2] an
             // optional tag.
-            JObject dataObject = (string)arr[1] == null ? null : WLUtils.parseResponseTextToJSON((string)arr[1]);
-            string tag = (string)arr[2] == null ? null : (string)arr[2];
+            JObject dataObject = arr[1] == null ? null : WLUtils.parseResponseTextToJSON(arr[1]);
+            string tag = arr[2];
             
-            WLAction wlAction = new WLAction((string)arr[0], dataObject, tag);
+            WLAction wlAction = new WLAction(arr[0], dataObject, tag);
 
             WLActionSender.getInstance().sendActionToNative(wlAction);
         }

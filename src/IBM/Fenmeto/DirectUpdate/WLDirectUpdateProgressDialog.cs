@@ -137,8 +137,8 @@ namespace IBM.Fenmeto.DirectUpdate
                 
                 // Value is set before Maximum, so the control may clamp Value against the old
                 // Maximum.
-                prgBar.Value = (double)completedSize;
-                prgBar.Maximum = (double)totalSize;
+                prgBar.Value = completedSize;
+                prgBar.Maximum = totalSize;
             });
         }
     }
