@@ -528,9 +528,7 @@ namespace IBM.Fenmeto
                     //Pad the string the '=' character until its length is multiple of 4.
                     while (((id_token_array[1].Length * 6) % 8) != 0)
                     {
-                        String[] tmp = id_token_array;
-                        
-                        tmp[1] = tmp[1] + "=";
+                        id_token_array[1] = id_token_array[1] + "=";
                     }
                     // The body is base64url: '-' and '_' stand for '+' and '/'.
                     byte[] idTokenBytes = Convert.FromBase64String(id_token_array[1].Replace('-', '+').Replace('_', '/'));

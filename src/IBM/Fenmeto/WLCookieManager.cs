@@ -55,8 +55,7 @@ namespace IBM.Fenmeto
           string[] name_value = cookie.Split(new char[] { '=' }, 2);
           if (name_value.Length == 2)
           {
-            Cookie temp = new Cookie(name_value[0].Trim(), name_value[1].Trim());
-            cookieCollection.Add(temp);
+            cookieCollection.Add(new Cookie(name_value[0].Trim(), name_value[1].Trim()));
           }
         }
         // Cookies are re-added to the existing container, so loading twice can overwrite

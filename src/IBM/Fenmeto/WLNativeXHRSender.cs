@@ -226,8 +226,7 @@ namespace IBM.Fenmeto
                 String cookieHeader = "";
                 foreach (Cookie cookie in cookies)
                 {
-                    String temp = cookieHeader;
-                    cookieHeader = temp + cookie.Name + "=" + cookie.Value + ";";
+                    cookieHeader += cookie.Name + "=" + cookie.Value + ";";
                 }
                 if (cookieHeader.Length > 0 && request.RequestUri.Host.Equals(appUri.Host, StringComparison.OrdinalIgnoreCase))
                 {

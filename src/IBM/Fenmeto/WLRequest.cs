@@ -773,7 +773,6 @@ namespace IBM.Fenmeto
 				Stream responseStream = resp.GetResponseStream();
 				responseJSON = new StreamReader(responseStream).ReadToEnd();
 
-				JObject respJSON = WLUtils.parseResponseTextToJSON(responseJSON);
 				customResponseListener.onSuccess(new WLResponse(resp, this.requestOptions, responseJSON));
 				
 				responseStream.Close();

@@ -176,8 +176,7 @@ namespace Cordova.Extension.Commands
                 String expires = (String)json.GetValue("expires", StringComparison.OrdinalIgnoreCase);
                 // Convert.ToDateTime(null) gives DateTime.MinValue, so a missing expires leaves
                 // the cookie at its default expiry. The text is parsed with the current culture.
-                DateTime dt = Convert.ToDateTime(expires);
-                cookie.Expires = dt;
+                cookie.Expires = Convert.ToDateTime(expires);
                 return cookie;
             }
             else
@@ -193,7 +192,6 @@ namespace Cordova.Extension.Commands
         {
             try
             {
-                string relativPath = WL.getInstance().getServerUrl().ToString();
                 JArray json = new JArray();
                 CookieCollection cookieCollection = WLClient.getInstance().getCookies();
                 foreach (Cookie cookie in cookieCollection)

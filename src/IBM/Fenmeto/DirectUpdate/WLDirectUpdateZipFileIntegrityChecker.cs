@@ -206,7 +206,7 @@ namespace IBM.Fenmeto.DirectUpdate
 				
                 for (int i = 0; i < PADDING_LENGTH; i++)
                 {
-                    empty[i] = (byte)' ';
+                    empty[i] = PADDING_VALUE;
                 }
                 
                 isolatedStorageFileStream.Write(empty, 0, PADDING_LENGTH);
