@@ -84,16 +84,16 @@ namespace IBM.Fenmeto
 				if(!line.StartsWith(HASH))
 				{
 					// take key and value (separated by '=')
-					string[] dummy = line.Split(new char [] {'='},2);
+					string[] keyValue = line.Split(new char [] {'='},2);
 
 					// ignore lines which are invalid
-					if (dummy.Length >= 2) {
+					if (keyValue.Length >= 2) {
 
-						dummy[0] = dummy[0].Trim();
-						dummy[1] = dummy[1].Trim();
+						keyValue[0] = keyValue[0].Trim();
+						keyValue[1] = keyValue[1].Trim();
 
 						// add key and value to properties storage
-						values.Add(dummy[0], dummy[1]);
+						values.Add(keyValue[0], keyValue[1]);
 					}
 				}
 			}

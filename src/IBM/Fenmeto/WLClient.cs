@@ -393,15 +393,15 @@ namespace IBM.Fenmeto
 
     public String getGlobalHeaders()
     {
-      JObject object_Renamed = new JObject();
+      JObject result = new JObject();
       foreach (KeyValuePair<string, string> entry in HeaderRepository.getInstance().globalHeaders)
       {
         // JObject.Add throws on a duplicate key; the source dictionary keys are unique, so this
         // cannot happen here.
-        object_Renamed.Add(entry.Key, entry.Value);
+        result.Add(entry.Key, entry.Value);
       }
 
-      return object_Renamed.ToString();
+      return result.ToString();
     }
 
     public void removeGlobalHeader(string headerKey)

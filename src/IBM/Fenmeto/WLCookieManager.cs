@@ -11,7 +11,7 @@ namespace IBM.Fenmeto
   {
     internal static CookieContainer cookieContainer = new CookieContainer();
 
-    private static WLConfig WLC = WLConfig.getWLConfig();
+    private static WLConfig wlConfig = WLConfig.getWLConfig();
     private static string COOKIEHEADERKEY = "cookieHeader";
     private static string JSESSIONID = "JSESSIONID";
 
@@ -38,7 +38,7 @@ namespace IBM.Fenmeto
     {
       try
       {
-        cookieString = WLC.readWLPref(COOKIEHEADERKEY);
+        cookieString = wlConfig.readWLPref(COOKIEHEADERKEY);
       }
        catch (IsolatedStorageException e)
       {
@@ -86,7 +86,7 @@ namespace IBM.Fenmeto
 
       try
       {
-        WLC.writeWLPref(COOKIEHEADERKEY, cookieString);
+        wlConfig.writeWLPref(COOKIEHEADERKEY, cookieString);
       }
        catch (IsolatedStorageException )
       {

@@ -149,8 +149,8 @@ namespace IBM.Fenmeto
                 // request carries the global headers.
                 if (wlOptions.GetValue("isResourceRequest") != null)
                 {
-                    Boolean isRR = Convert.ToBoolean((string)wlOptions.GetValue("isResourceRequest"));
-                    if (isRR)
+                    Boolean isResourceRequest = Convert.ToBoolean((string)wlOptions.GetValue("isResourceRequest"));
+                    if (isResourceRequest)
                     {
                         includeGlobalHeaders = false;
                         // Resource requests skip the global headers and send If-Modified-Since set

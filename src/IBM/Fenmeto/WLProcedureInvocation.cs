@@ -194,9 +194,9 @@ namespace IBM.Fenmeto
 			// A null body, or one without a '{' before its last '}', leaves the result null.
 			if (jsonResult == null && responseText != null && responseText.IndexOf("{") >= 0 && responseText.LastIndexOf("}") > responseText.IndexOf("{"))
 			{
-				int iIndex = responseText.IndexOf("{");
-				int lindex = responseText.LastIndexOf("}") + 1;
-				string subString = responseText.Substring(iIndex, lindex - iIndex);
+				int start = responseText.IndexOf("{");
+				int end = responseText.LastIndexOf("}") + 1;
+				string subString = responseText.Substring(start, end - start);
 
 				jsonResult = JObject.Parse(subString);
 			}

@@ -535,14 +535,14 @@ namespace IBM.Fenmeto
 
         void PushChannel_HttpNotificationReceived(object sender, HttpNotificationEventArgs e)
         {           
-            string toast = string.Empty;
+            string payload = string.Empty;
 
             using (StreamReader reader = new StreamReader(e.Notification.Body))
             {
-                toast = reader.ReadToEnd();
+                payload = reader.ReadToEnd();
             }
 
-            JObject json = WLUtils.parseResponseTextToJSON(toast);
+            JObject json = WLUtils.parseResponseTextToJSON(payload);
             // A body that is not JSON has no alias.
             string alias = json == null ? null : (string)json[WLConsts.ALIAS_FIELD];
 
@@ -550,13 +550,13 @@ namespace IBM.Fenmeto
             // notification without an alias does.
             if (alias != null && registeredEventSources != null && registeredEventSources.ContainsKey(alias)) 
             {
-                registeredEventSources[alias].eventSourceListener.onReceive("", toast);
+                registeredEventSources[alias].eventSourceListener.onReceive("", payload);
             }
             else
             {
                 if (notificationListener != null)
                 {
-                    notificationListener.onMessage("", toast);
+                    notificationListener.onMessage("", payload);
                 }
             }
         }

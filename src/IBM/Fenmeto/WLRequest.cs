@@ -138,12 +138,12 @@ namespace IBM.Fenmeto
 		        {
 		            requestPath = config.getRootURL()+"/authorization/v1/clients/instance";
 		            Dictionary<string, object> csrParams = WLAuthorizationManager.getInstance().getCSRValue();
-		            foreach(KeyValuePair<string,Object> cookie in csrParams)
+		            foreach(KeyValuePair<string,Object> param in csrParams)
 		            {
-		                WLUtils.LOG(".....key "+cookie.Key +"...........Value "+cookie.Value.ToString());
+		                WLUtils.LOG(".....key "+param.Key +"...........Value "+param.Value.ToString());
 		                // addParameter throws on a duplicate key, so a second registration attempt
 		                // on the same options fails here.
-		                requestOptions.addParameter(cookie.Key, cookie.Value.ToString());
+		                requestOptions.addParameter(param.Key, param.Value.ToString());
 		            }
 		            requestOptions.addHeader(WLAuthorizationManager.WL_X_SESSION_ID_HEADER, WLAuthorizationManager.getInstance().getWlSessionId());
 		            requestOptions.setResponseListener(new WLRequest.WLRequestRegistrationResponselistener(requestOptions.getResponseListener(), this, origRequestPath, orgRequestOptions));
@@ -188,9 +188,9 @@ namespace IBM.Fenmeto
                 }
 				
 				// The body is built now so the stream callback only has to write bytes.
-				WebRequestInfo WebRequestInfo = new WebRequestInfo { request = this.postRequest, body = getQueryURL(this.requestOptions) };
+				WebRequestInfo webRequestInfo = new WebRequestInfo { request = this.postRequest, body = getQueryURL(this.requestOptions) };
 				
-				this.postRequest.BeginGetRequestStream(new AsyncCallback(this.requestCallback), WebRequestInfo);
+				this.postRequest.BeginGetRequestStream(new AsyncCallback(this.requestCallback), webRequestInfo);
 			}
 			catch (System.Exception e)
 			{
@@ -769,11 +769,11 @@ namespace IBM.Fenmeto
 				using (resp = (HttpWebResponse)req.EndGetResponse(asyncResult))
 				{
 
-				string responseJSON;
+				string responseText;
 				Stream responseStream = resp.GetResponseStream();
-				responseJSON = new StreamReader(responseStream).ReadToEnd();
+				responseText = new StreamReader(responseStream).ReadToEnd();
 
-				customResponseListener.onSuccess(new WLResponse(resp, this.requestOptions, responseJSON));
+				customResponseListener.onSuccess(new WLResponse(resp, this.requestOptions, responseText));
 				
 				responseStream.Close();
 				resp.Close();

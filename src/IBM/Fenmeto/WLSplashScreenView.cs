@@ -20,9 +20,9 @@ namespace IBM.Fenmeto
             scrImg.Stretch = Stretch.Fill;
             BitmapImage img = new BitmapImage();
 
-            int sc = System.Windows.Application.Current.Host.Content.ScaleFactor;
+            int scaleFactor = System.Windows.Application.Current.Host.Content.ScaleFactor;
             String imgName = "";
-            switch (sc)
+            switch (scaleFactor)
             {
                 case 100: imgName = "SplashScreenImage.screen-WVGA.jpg";
                     break;

@@ -43,23 +43,23 @@ namespace Cordova.Extension.Commands
         /// </summary>
         public class ClientInstanceIdResponseListener : BaseCommand, WLResponseListener
         {
-            WLAuthorizationManagerPlugin plu;
+            WLAuthorizationManagerPlugin plugin;
             public ClientInstanceIdResponseListener(WLAuthorizationManagerPlugin plugin)
             {
-                this.plu = plugin;
+                this.plugin = plugin;
             }
             public void onSuccess(WLResponse res)
             {
                 PluginResult result;
                 result = new PluginResult(PluginResult.Status.OK, WLAuthorizationManager.getInstance().getClientId());
-                plu.DispatchCommandResult(result);
+                plugin.DispatchCommandResult(result);
 
             }
             public void onFailure(WLFailResponse res)
             {
                 PluginResult result;
                 result = new PluginResult(PluginResult.Status.ERROR, res.getErrorMsg());
-                plu.DispatchCommandResult(result);
+                plugin.DispatchCommandResult(result);
 
             }
         }
@@ -79,24 +79,24 @@ namespace Cordova.Extension.Commands
 
         private class ListenerGrantCode : BaseCommand, WLResponseListener
         {
-            WLAuthorizationManagerPlugin plu;
+            WLAuthorizationManagerPlugin plugin;
             public ListenerGrantCode( WLAuthorizationManagerPlugin plugin)
             {
-                this.plu = plugin;
+                this.plugin = plugin;
             }
             public void onSuccess(WLResponse response)
             {
                     // The reply is the header built from the tokens just stored, or an empty
                     // string if the server returned no id token.
                     PluginResult  result=new PluginResult(PluginResult.Status.OK, WLAuthorizationManager.getInstance().getCachedAuthorizationHeader());
-                    plu.DispatchCommandResult(result);
+                    plugin.DispatchCommandResult(result);
             }
 
             public void onFailure(WLFailResponse response)
             {
                 // The error reply carries the failure's response text, not its error message.
                 PluginResult result = new PluginResult(PluginResult.Status.ERROR, response.getResponseText());
-                plu.DispatchCommandResult(result);
+                plugin.DispatchCommandResult(result);
             }
         }
 

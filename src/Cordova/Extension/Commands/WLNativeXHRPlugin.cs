@@ -90,7 +90,7 @@ namespace Cordova.Extension.Commands
             sender.sendRequest(args, this, callbackid);
         }
 
-        public void onResponse(int statusCode, string statusText, string responseText, WebHeaderCollection header, string callbackcallbackid)
+        public void onResponse(int statusCode, string statusText, string responseText, WebHeaderCollection header, string callbackid)
         {
             try
             {
@@ -144,7 +144,7 @@ namespace Cordova.Extension.Commands
                 WLUtils.LOG("[NativeXHRSender] onResponse - returning to JS layer ----" + jsonResult.ToString());
                 // Keeps the callback registered after this response is delivered.
                 result.KeepCallback = true;
-                DispatchCommandResult(result, callbackcallbackid);
+                DispatchCommandResult(result, callbackid);
             }
             catch (Newtonsoft.Json.JsonReaderException e)
             {

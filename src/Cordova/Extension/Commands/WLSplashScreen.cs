@@ -5,7 +5,7 @@ namespace Cordova.Extension.Commands
 {
     public class WLSplashScreen : BaseCommand
     {
-        private IBM.Fenmeto.WLSplashScreenView WLSplScrn = IBM.Fenmeto.WLSplashScreenView.getInstance();
+        private IBM.Fenmeto.WLSplashScreenView splashScreenView = IBM.Fenmeto.WLSplashScreenView.getInstance();
 
         public void show(string options)
         {

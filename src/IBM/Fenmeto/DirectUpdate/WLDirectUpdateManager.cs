@@ -215,17 +215,17 @@ namespace IBM.Fenmeto.DirectUpdate
             int progressBarCount = 0;
             object[] TaskArguments = new object[3];
 
-            int spentTmpPercntage = 0;
+            int percentage = 0;
             // On resume, report the existing offset first so the UI shows prior progress before
             // any new bytes arrive.
             if (wReqInfo.PrevBytesRead != 0)
             {
                 {
-                    spentTmpPercntage = 0;
+                    percentage = 0;
                     TaskArguments[0] = wReqInfo.PrevBytesRead;
                     TaskArguments[1] = wholeFileSize;
                     TaskArguments[2] = wReqInfo.Listener;
-                    bgWorker.ReportProgress(spentTmpPercntage, TaskArguments);
+                    bgWorker.ReportProgress(percentage, TaskArguments);
                 }
 
             }
@@ -242,7 +242,7 @@ namespace IBM.Fenmeto.DirectUpdate
                     // The percentage counts only this request's bytes against the whole size, so it
                     // understates a resumed download; listeners get absolute byte counts instead. A
                     // zero PackedSz throws DivideByZeroException here.
-                    spentTmpPercntage = (int)((recvdBytesLong * 100) / wholeFileSize);
+                    percentage = (int)((recvdBytesLong * 100) / wholeFileSize);
 
                     // Absolute position, e.g. 4096 resumed plus 8192 read reports 12288. Each report
                     // gets its own arguments, since the UI thread reads them after this loop moves on.
@@ -253,7 +253,7 @@ namespace IBM.Fenmeto.DirectUpdate
                     TaskArguments[2] = listener;
                     if (progressBarUpdateRate == progressBarCount)
                     {
-                        bgWorker.ReportProgress(spentTmpPercntage, TaskArguments);
+                        bgWorker.ReportProgress(percentage, TaskArguments);
                         progressBarCount = 0;
                     }
                     progressBarCount = progressBarCount + 1;
@@ -271,7 +271,7 @@ namespace IBM.Fenmeto.DirectUpdate
             wReqInfo.BytesRead = wReqInfo.BytesRead + recvdBytes;
             // final update so that download is notified as done to WLDirectUpdateListener
             if(recvdBytes != 0) { 
-                bgWorker.ReportProgress(spentTmpPercntage, TaskArguments); 
+                bgWorker.ReportProgress(percentage, TaskArguments); 
             }
             WLUtils.LOG("Read value is " + _bytesRead);
             WLUtils.LOG("Read BytesRead is " + wReqInfo.BytesRead);
@@ -360,9 +360,7 @@ namespace IBM.Fenmeto.DirectUpdate
 
         private bool verifySignature()
         {
-            WLDirectUpdateZipFileIntegrityChecker wLdirectUpdateZipFileSignature = new WLDirectUpdateZipFileIntegrityChecker();
-            bool signatureVerificationVal = wLdirectUpdateZipFileSignature.verify(DOWNLOADED_ZIP_FILE_NAME);         
-            return signatureVerificationVal;
+            return new WLDirectUpdateZipFileIntegrityChecker().verify(DOWNLOADED_ZIP_FILE_NAME);
         }
 
         /// <summary>
