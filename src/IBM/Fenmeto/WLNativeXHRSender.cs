@@ -314,9 +314,7 @@ namespace IBM.Fenmeto
                 }
                 
                 
-                // The hash code of the HttpStatusCode enum is its numeric value, for example 404
-                // for NotFound.
-                int httpStatus = response.StatusCode.GetHashCode();
+                int httpStatus = (int)response.StatusCode;
                 tempWebRequestInfo.postListener.onResponse(httpStatus, response.StatusDescription, responseText, response.Headers, tempWebRequestInfo.callbackid);
                 responseStream.Close();
                 response.Close();
@@ -328,7 +326,7 @@ namespace IBM.Fenmeto
                 // such as "RequestCanceled", as both description and text, and with null headers.
                 if(! e.Status.ToString().Equals("RequestCanceled") && e.Response != null)
                 {
-                    int httpStatus = ((HttpWebResponse)e.Response).StatusCode.GetHashCode();
+                    int httpStatus = (int)((HttpWebResponse)e.Response).StatusCode;
                     
                     responseStream = ((HttpWebResponse)e.Response).GetResponseStream();
                     responseText = new StreamReader (responseStream).ReadToEnd();//no need to decode it

@@ -265,7 +265,7 @@ namespace IBM.Fenmeto
 					{
 						//Update of the Push Token has been moved here, so that it wont happen when a resend of 
 						//a request happens.
-						if ((int)response.StatusCode == 200)
+						if (response.StatusCode == HttpStatusCode.OK)
 						{
 							try
 							{
@@ -448,7 +448,7 @@ namespace IBM.Fenmeto
 		{
 			try
 			{
-				return (int)response.getStatus() == 403
+				return response.getStatus() == HttpStatusCode.Forbidden
 						&& response.getResponseJSON() != null
 						&& response.getResponseJSON()[WLConsts.AUTHENTICATION_FAILURE] != null;
 			}
@@ -473,7 +473,7 @@ namespace IBM.Fenmeto
 			// the same flow as android we assume 403 to be a 401 in this scenario
 			if(config.getEnvironment().CompareTo("windowsphone8") == 0)
 			{
-				if ((int)response.getStatus() == 403
+				if (response.getStatus() == HttpStatusCode.Forbidden
 				    && response.getResponseJSON() != null
 				    && response.getResponseJSON()[WLConsts.AUTHENTICATION_FAILURE] == null
 				    && response.getHeaderValue(WLConsts.AUTHENTICATE) != null &&
@@ -484,7 +484,7 @@ namespace IBM.Fenmeto
 				return false;
 			}
 			else{
-				if ((int)response.getStatus() == 401
+				if (response.getStatus() == HttpStatusCode.Unauthorized
 				    && WLConsts.COMPOSITE_CHALLENGE.Equals(response.getHeaderValue(WLConsts.AUTHENTICATE)))
 				{
 					return true;
