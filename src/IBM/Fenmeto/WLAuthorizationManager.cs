@@ -347,7 +347,7 @@ namespace IBM.Fenmeto
             }
         }
 
-        private String extractClientIdFromCertificate(String certString)
+        internal String extractClientIdFromCertificate(String certString)
         {
             // FromBase64String runs outside the try, so a malformed certificate string throws
             // straight to the caller without the log line below.

@@ -1,7 +1,6 @@
 using System;
 using System.IO.IsolatedStorage;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -95,8 +94,7 @@ namespace IBM.Fenmeto
         public String getClientIdFromCertificate()
         {
             String certificate = (String)IsolatedStorageSettings.ApplicationSettings[WLAuthorizationManager.PROVISIONING_ENTITY_FOR_KEYS + CERTIFICATE_SUFFIX];
-            X509Certificate2 x509 = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(certificate));
-            return x509.Subject.Split(',')[0].Split('=')[1];
+            return WLAuthorizationManager.getInstance().extractClientIdFromCertificate(certificate);
         }
 
         /// <summary>
