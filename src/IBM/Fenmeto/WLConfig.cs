@@ -427,26 +427,10 @@ namespace IBM.Fenmeto
         {
             IsolatedStorageSettings wlPreferences = IsolatedStorageSettings.ApplicationSettings;
 
-            try
-            {
-                object value = wlPreferences[prefName];
-                if (value == null)
-                {
-                    wlPreferences[prefName] = prefValue;
-                    wlPreferences.Save();
-                }
-                else
-                {
-                    wlPreferences[prefName] = prefValue;
-                    wlPreferences.Save();
-                }
-                
-            }
-            catch (KeyNotFoundException)
-            {
-                wlPreferences.Add(prefName, prefValue);
-                wlPreferences.Save();
-            }
+            // Setting by name adds a missing preference and replaces an existing one, a stored null
+            // included; either way the settings are saved.
+            wlPreferences[prefName] = prefValue;
+            wlPreferences.Save();
         }
 
 		//read preference using dictionary object, null if key is not present
